@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+#nullable disable
+
+namespace Unity.Licensing.Client.Communication.Messages
+{
+    /// <summary>
+    /// Lists the entitlement names the client is asking about.
+    /// </summary>
+    internal class EntitlementsRequest : Message
+    {
+        public const string RequestMessageType = "EntitlementsRequest";
+
+        public IEnumerable<string> Entitlements { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+#nullable disable
+
+namespace Unity.Licensing.Client.Communication.Messages
+{
+    /// <summary>
+    /// Sent by a client to update a license for the given organization and project.
+    /// </summary>
+    internal class UpdateLicenseRequest : Message
+    {
+        public const string RequestMessageType = "UpdateLicenseRequest";
+
+        public string AccessToken { get; set; }
+        public string OrgId { get; set; }
+        public string ProjectId { get; set; }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Extensions.Logging;
+using Unity.Licensing.EntitlementResolver;
+using Unity.Licensing.EntitlementResolver.License;
+using Unity.Licensing.EntitlementResolver.Ulf;
+
+namespace Unity.Licensing.Client.Services.Helpers
+{
+    /// <summary>
+    /// Sorts license files into one ULF license, parsed XML licenses, and files that failed to
+    /// parse.
+    /// </summary>
+    public class LicenseFilesMapper
+    {
+        private readonly ILogger<LicenseFilesMapper> m_Logger;
+        private readonly ILicensePublicKeyCertificateStore m_PublicKeyCertificateStore;
+
+        public LicenseFilesMapper(ILogger<LicenseFilesMapper> logger,
+            ILicensePublicKeyCertificateStore publicKeyCertificateStore)
+        {
+            m_Logger = logger;
+            m_PublicKeyCertificateStore = publicKeyCertificateStore;
+        }
+
+        /// <summary>
+        /// Files are handled in the given order; one bad file is recorded and does not stop the
+        /// rest.
+        /// </summary>
+        public virtual Result MapLicenseFilesToResult(IEnumerable<string> files, bool ignoreUlfLicenseFiles = false)
+        {
+            var result = new Result();
+            foreach (var licenseFile in files)
+            {
+                try
+                {
+                    var extension = Path.GetExtension(licenseFile);
+                    switch (extension)
+                    {
+                        case ".ulf":
+                            if (ignoreUlfLicenseFiles)
+                            {
+                                continue;
+                            }
+                            // Only the first ULF file is kept; later ones are skipped with a
+                            // warning.
+                            if (result.UlfLicense != null)
+                            {
+                                m_Logger.LogWarning(
+                                    "Ignoring duplicate ULF file: {LicenseFile}. Already loaded file {UlfLicense.Path}",
+                                    licenseFile, result.UlfLicense.Path);
+                                continue;
+                            }
+                            
+                            result.UlfLicense = UlfLicense.Parse(licenseFile, m_PublicKeyCertificateStore.UlfLicensePublicCertificate);
+
+                            m_Logger.LogInformation("Successfully parsed (ULF) license {LicenseFile}",
+                                licenseFile);
+                            
+                            break;
+                        case ".xml":
+
+                            result.Licenses.Add(UnityLicense.GetLicense(licenseFile,
+                                m_PublicKeyCertificateStore.UnityPublicCertificate));
+                            m_Logger.LogInformation("Successfully parsed license {LicenseFile}",
+                                licenseFile);
+                            break;
+                        default:
+                            m_Logger.LogWarning("Skipping unsupported license file type ({Extension}): {LicenseFile}",
+                                extension, licenseFile);
+                            break;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    // Corrupt file content is told apart from any other parsing failure.
+                    if (exception is InvalidDataException)
+                    {
+                        // Adding throws if the same path appears twice and fails both times, since
+                        // keys must be unique.
+                        result.NotMappedLicenses.Add(licenseFile, EntitlementGroupError.LicenseFileCorrupted);
+                    }
+                    else
+                    {
+                        result.NotMappedLicenses.Add(licenseFile, EntitlementGroupError.InternalError);
+                    }
+
+                    m_Logger.LogError(exception, "Exception caught while parsing license {LicenseFile}",
+                        licenseFile);
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// UlfLicense stays null when no ULF file was parsed or ULF files were ignored.
+        /// </summary>
+        public class Result
+        {
+            public UlfLicense UlfLicense { get; set; }
+            public List<UnityLicense> Licenses { get; } = new List<UnityLicense>();
+
+            public IDictionary<string,EntitlementGroupError> NotMappedLicenses { get; } =
+                new Dictionary<string, EntitlementGroupError>();
+        }
+    }
+}
