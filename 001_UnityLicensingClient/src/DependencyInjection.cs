@@ -46,6 +46,7 @@ using Unity.Licensing.Platform.FileSystem;
 using Unity.ProxyHelper;
 using Unity.Licensing.Logging.Log4Net;
 using Unity.Licensing.Infrastructure.FileSystem;
+using AnalyticEvents = Unity.Licensing.Client.Analytics.AnalyticEvents;
 
 namespace Unity.Licensing.Client
 {
@@ -85,6 +86,12 @@ namespace Unity.Licensing.Client
                 .AddSingleton<ProgramInitializer>()
                 .AddTransient<Program>();
         }
+
+        /// <summary>
+        /// The machine id is computed from the context provider, resolved when it is first needed.
+        /// </summary>
+        private static MachineIdGenerator CreateMachineIdGenerator(IServiceProvider provider)
+            => new MachineIdGenerator(provider.GetRequiredService<IRuntimeInfo>(), () => provider.GetService<IContextProvider>());
 
         [SupportedOSPlatform("MacOS")]
         public static IServiceCollection AddMacOsCoreWlanService(this IServiceCollection services)
@@ -250,7 +257,7 @@ namespace Unity.Licensing.Client
 
             services.AddSingleton<ClientContextConfiguration>();
             services.AddSingleton<IServicesConfiguration, ServicesConfiguration>();
-            services.AddSingleton<LoggingHttpHandler<ClientConfigurationLoader>>();
+            services.AddTransient<LoggingHttpHandler<ClientConfigurationLoader>>();
             services.AddSingleton<IBatchedRemoteAuditServiceConfiguration, BatchedRemoteAuditServiceConfiguration>();
 
 
@@ -311,8 +318,8 @@ namespace Unity.Licensing.Client
         /// </summary>
         public static IServiceCollection AddGenesisClientWithLogging(this IServiceCollection services)
         {
-            services.AddSingleton<LoggingHttpHandler<GenesisClient>>()                
-                .AddSingleton<AnalyticHttpHandler<GenesisClient>>()                
+            services.AddTransient<LoggingHttpHandler<GenesisClient>>()                
+                .AddTransient<AnalyticHttpHandler<GenesisClient>>()                
                 .AddGenesisClientFromConfig(builder =>
                 {
                     // Message handlers run in the order they are added, so the analytics handler
@@ -420,6 +427,7 @@ namespace Unity.Licensing.Client
         {
             services.AddTransient<LoggingHttpHandler<FloatingLicensingService>>();
             services.AddTransient<AnalyticHttpHandlerWithMachineId<FloatingLicensingService>>();
+            services.AddTransient<HeaderHttpHandler>();
             services.AddSingleton<LicensingServiceConfiguration>();
 
             var clientBuilder = services.AddHttpClient<IFloatingLicensingService, FloatingLicensingService>((serviceProvider, client) =>
@@ -427,6 +435,8 @@ namespace Unity.Licensing.Client
                 var configuration = serviceProvider.GetService<LicensingServiceConfiguration>();
                 client.Timeout = configuration.LicensingServiceTimeout;
             })
+                // Outside the retry policy, so a retried request does not get a second header.
+                .AddHttpMessageHandler<HeaderHttpHandler>()
                 .AddTransientHttpErrorPolicy(builder => builder.WaitAndRetryAsync(
                     new[]
                     {
@@ -451,8 +461,8 @@ namespace Unity.Licensing.Client
         {
             services.AddServiceConfiguration()
                 .AddSingleton<PackageServiceConfiguration>()
-                .AddSingleton<AnalyticHttpHandler<PackageService>>()
-                .AddSingleton<LoggingHttpHandler<PackageService>>()
+                .AddTransient<AnalyticHttpHandler<PackageService>>()
+                .AddTransient<LoggingHttpHandler<PackageService>>()
                 // Package Xml Reader Type Registrations
                 .AddSingleton<PackagesXmlSchemaValidator>()
                 .AddSingleton<IPackagesXmlReader, PackagesXmlReader>();
@@ -496,11 +506,13 @@ namespace Unity.Licensing.Client
 
         public static IHttpClientBuilder AddReplicationServiceClient(this IServiceCollection services)
         {
-            return services.AddSingleton<LoggingHttpHandler<ReplicationService>>()
-                .AddSingleton<AnalyticHttpHandlerWithMachineId<ReplicationService>>()
+            return services.AddTransient<LoggingHttpHandler<ReplicationService>>()
+                .AddTransient<AnalyticHttpHandlerWithMachineId<ReplicationService>>()
+                .AddTransient<HeaderHttpHandler>()
                 .AddHttpClient<IReplicationService, ReplicationService>()
                 .AddHttpMessageHandler<AnalyticHttpHandlerWithMachineId<ReplicationService>>()
-                .AddHttpMessageHandler<LoggingHttpHandler<ReplicationService>>();
+                .AddHttpMessageHandler<LoggingHttpHandler<ReplicationService>>()
+                .AddHttpMessageHandler<HeaderHttpHandler>();
         }
 
         public static IServiceCollection AddServiceConfiguration(this IServiceCollection services)
@@ -702,7 +714,7 @@ namespace Unity.Licensing.Client
         {
             services.AddSingleton<BatchedRemoteAuditService>()
                 .AddSingleton<BatchedRemoteAuditService.BatchAuditPublisher>()
-                .AddSingleton<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>()
+                .AddTransient<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>()
                 .AddHttpClient<BatchedRemoteAuditService.BatchAuditPublisher>()
                 .AddHttpMessageHandler<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>();
 

@@ -7,6 +7,7 @@ namespace Unity.Licensing.Client
     public enum ExitCode
     {
         Success = 0,
+        Ok = Success,
         InvalidArguments,
         InvalidCredentials,
         OrgIdMissing,
@@ -41,6 +42,9 @@ namespace Unity.Licensing.Client
         LicenseBorrowNotAllowed,
         ParsingError,
         InstanceAlreadyRunning,
+        OptionError,
+        InternalError,
+        ContextProviderException,
         UnknownError = 1000
     }
 }

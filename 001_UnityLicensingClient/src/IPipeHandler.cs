@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Unity.Licensing.Client.Communication;
 
 namespace Unity.Licensing.Client
@@ -18,11 +19,16 @@ namespace Unity.Licensing.Client
         /// Starts listening for new requests on the current named pipe.
         /// This is a non-blocking call, processing will be dispatched on managed pool threads.
         /// </summary>
-        void StartAcceptRequests(CancellationToken cancellationToken = default);
+        Task StartAcceptRequests(CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Respond to the last request received by the caller.
         /// </summary>
-        void SendResponse(byte[] responseBuffer, int offset = 0, int? count = default);
+        void SendMessage(byte[] responseBuffer, int offset = 0, int? count = default);
+
+        /// <summary>
+        /// Sends a message to the client without blocking the caller.
+        /// </summary>
+        Task SendMessageAsync(byte[] messageBytes, int offset = 0, int? count = null, CancellationToken ct = default);
     }
 }

@@ -1,8 +1,6 @@
-using Extensions.Logging.Log4Net;
 using log4net;
 using log4net.Appender;
 using log4net.Layout;
-using log4net.Repository.Hierarchy;
 using Microsoft.Extensions.Logging;
 using System.IO;
 using System.Text.Json;

@@ -236,7 +236,7 @@ namespace Unity.Licensing.Client
                         using var connection = m_PipeHandlerFactory.CreatePipeHandler(server);
 
                         using var connectionSpan = LicensingClientAnalytics.IpcConnectionSpan(
-                            currentConnections: ConnectionCount,
+                            ConnectionCount,
                             connection.Handler.PipeContext.SessionId,
                             m_IpcServerType
                         );

@@ -133,9 +133,9 @@ class PipeServerExecutor : IExecutor
         }
         finally
         {
-            m_Server.Dispose();
+            m_Server?.Dispose();
             m_PipeServerInitializer.Dispose();
-            m_NotificationServer.Dispose();
+            m_NotificationServer?.Dispose();
             this.m_ExitTimer.Dispose();
             m_Output.WriteLine("Shut down.");
         }

@@ -282,11 +282,6 @@ public class GenesisClient : IGenesisClient
     {
         try
         {
-            // The HttpClient belongs to this client instance, so clearing its default headers
-            // removes the Authorization header set by the previous call before a token is attached
-            // again.
-            m_HttpClient.DefaultRequestHeaders.Clear();
-
             // The token is fetched even when it is not required, so a call with an optional token
             // still sends one if the provider can supply it.
             var authToken = await m_AuthenticationTokenProvider.GetAuthToken();
@@ -300,7 +295,8 @@ public class GenesisClient : IGenesisClient
             
             if (authToken.Success)
             {
-                m_HttpClient.DefaultRequestHeaders.Authorization =
+                // Set on the request, not on the shared HttpClient, as calls run concurrently.
+                request.Headers.Authorization =
                     new AuthenticationHeaderValue("Bearer", authToken.Value.AccessToken);
             }
 
@@ -311,6 +307,13 @@ public class GenesisClient : IGenesisClient
             if (!response.IsSuccessStatusCode)
             {
                 var message = $"Request ({request.Method} {request.RequestUri}) failed [{(int)response.StatusCode} {response.ReasonPhrase}]";
+
+                if (response.StatusCode == HttpStatusCode.Unauthorized && m_AuthenticationTokenProvider is {})
+                {
+                    // token is cleared giving a chance for a new token when the request is retried,
+                    // whichever way the error body is mapped below.
+                    m_AuthenticationTokenProvider.ClearAuthToken();
+                }
 
                 if (response.Content is not null)
                 {
@@ -378,12 +381,6 @@ public class GenesisClient : IGenesisClient
                     }
                     
                     message += ": " + contents;
-                }
-
-                if (response.StatusCode == HttpStatusCode.Unauthorized && m_AuthenticationTokenProvider is {})
-                {
-                    // token is cleared giving a chance for a new token when the request is retried.
-                    m_AuthenticationTokenProvider.ClearAuthToken();
                 }
 
                 // Reached when no body mapping applies; the message then reads like "Request (GET

@@ -8,5 +8,6 @@ namespace Unity.Licensing.Server.Shared
     {
         Floating,
         Borrow,
+        AutoRenew = Floating,
     }
 }

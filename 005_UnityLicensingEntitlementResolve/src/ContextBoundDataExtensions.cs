@@ -40,7 +40,7 @@ namespace Unity.Licensing.EntitlementResolver
             }
             
             public bool IsServerLicense => m_EntitlementGroup.Entitlements.Any(x => x.Identifier == LicensingServerFloatingEntitlementId);
-            public string LicenseType => m_EntitlementGroup.LicenseType;
+            public License.Xml.Schema.LicenseType? LicenseType => m_EntitlementGroup.LicenseType;
             public bool NoKeyInLicenseContext { get; set; }
             public bool NoLicenseContextKeySupported { get; set; }
             public bool IsLegacyMachineBindingFailedValidation { get; set; }

@@ -72,7 +72,7 @@ namespace Unity.Licensing.EntitlementResolver
                             }
                             break;
                         case "Legacy.MachineBinding2":
-                            if (PlatformHelper.RuntimeInfo.IsWindows && machineContextValue != null && licenseContextKvp.Value == LegacyLicense.WindowsLegacyMachineBindings.FlipAndCodeBytes(machineContextValue))
+                            if (PlatformHelper.RuntimeInfo.IsWindows && machineContextValue != null && licenseContextKvp.Value == EntitlementContext.LegacyLicense.WindowsLegacyMachineBindings.FlipAndCodeBytes(machineContextValue))
                             {
                                 m_Logger.LogInformation("Hard disk serials flipped pairwise: {licenseContextKvp.Value} vs. {MachineContextValue}", licenseContextKvp.Value, machineContextValue);
                             }
@@ -100,7 +100,7 @@ namespace Unity.Licensing.EntitlementResolver
                             }
                             else if (PlatformHelper.RuntimeInfo.IsOSX)
                             {
-                                failWithLegacyMachineBindings = !HasMacAddress(licenseContextKvp.Value);
+                                failWithLegacyMachineBindings = failWithLegacyMachineBindings || !HasMacAddress(licenseContextKvp.Value);
                             }
                             break;
                         case "FirstPhysicalAddress":

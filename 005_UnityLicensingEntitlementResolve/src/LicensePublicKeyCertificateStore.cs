@@ -27,10 +27,11 @@ namespace Unity.Licensing.EntitlementResolver
         /// </summary>
         public static X509Certificate2 LoadEmbeddedCertificate(string path, string? password = null)
         {
-            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(LicensePublicKeyCertificateStore), path)!;
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(LicensePublicKeyCertificateStore), path)
+                ?? throw new InvalidOperationException("Embedded certificate not found: " + path);
             using var memoryStream = new MemoryStream();
             stream.CopyTo(memoryStream);
-            return new X509Certificate2(memoryStream.GetBuffer(), password);
+            return new X509Certificate2(memoryStream.ToArray(), password);
         }
 
         public void Dispose()

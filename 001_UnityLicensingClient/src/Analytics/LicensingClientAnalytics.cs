@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Unity.Licensing.Client.Extensions;
-using Unity.Licensing.Client.Ipc.Messages;
-using Unity.Licensing.Client.Ipc.RequestHandling;
 using Unity.Licensing.EntitlementContext;
 using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License.Xml.Schema;

@@ -137,7 +137,7 @@ public class BatchedRemoteAuditService : IAuditService, IDisposable
                     AuditTimestampUtc = DateTime.UtcNow,
                     ContextId = contextId.ToString(),
                     SessionId = pipeContext.SessionId.ToString(),
-                    ProtocolVersion = pipeContext.ProtocolVersion.ToString(),
+                    ProtocolVersion = pipeContext.ProtocolVersion?.ToString(),
                     UserAgent = pipeContext.UserAgent,
                     Entitlement = requestedEntitlement,
                     HasBeenGranted = hasBeenGranted,

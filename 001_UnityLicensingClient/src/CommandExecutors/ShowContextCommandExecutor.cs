@@ -39,8 +39,7 @@ class ShowContextCommandExecutor : IExecutor
 
         StringBuilder sb = new StringBuilder();
         sb.AppendLine($"Using {info.Count} context values:");
-        // Max throws on an empty sequence, so this relies on the dump holding at least one entry.
-        int longestKeyLength = info.Keys.Max(k => k.Length);
+        int longestKeyLength = info.Keys.Select(k => k.Length).DefaultIfEmpty(0).Max();
         foreach (var pair in info)
         {
             // PadLeft right-aligns keys: with a longest key of 10, key "os" gets 8 leading spaces.

@@ -1,5 +1,5 @@
 using System;
-using Unity.Licensing.Client.Communication.Messages;
+using Unity.Licensing.Ipc.Messages;
 
 namespace Unity.Licensing.Client.Communication
 {

@@ -16,7 +16,7 @@ namespace Unity.Licensing.Client.Communication
             m_ServiceProvider = serviceProvider;
         }
 
-        public PipeConnection CreatePipeHandler(PipeStream serverStream)
+        public PipeConnection CreatePipeHandler(Stream serverStream)
         {
             var scope = this.m_ServiceProvider.CreateScope();
             return new PipeConnection(

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;using Newtonsoft.Json.Serialization;
-using Unity.Licensing.Client.Communication.Messages;
+using Unity.Licensing.Ipc.Messages;
 
 namespace Unity.Licensing.Client.Communication
 {
@@ -54,6 +54,10 @@ namespace Unity.Licensing.Client.Communication
                 { AccessTokenRequest.RequestMessageType, typeof(AccessTokenRequest) },
                 { UpdateLicenseRequest.RequestMessageType, typeof(UpdateLicenseRequest) },
             };
+
+            // Every other concrete message is known by its class name, which is its MessageType.
+            foreach (var type in typeof(Message).Assembly.GetTypes().Where(t => !t.IsAbstract && typeof(Message).IsAssignableFrom(t)))
+                m_MessageTypeMap.TryAdd(type.Name, type);
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Unity.Licensing.Client.Services;
+using Unity.Licensing.Infrastructure;
 
 namespace Unity.Licensing.Client.Diagnostics
 {

@@ -82,7 +82,7 @@ namespace Unity.Licensing.Client.Diagnostics
             if (options.PackagesDownloadACL)
             {
                 var source = new System.Threading.CancellationTokenSource();
-                var remotePackageACL = await m_PackageService.GetRemotePackageAccessControlList(source.Token, true).ConfigureAwait(false);
+                var remotePackageACL = await m_PackageService.FindRemotePackageAccessControlList(source.Token, true).ConfigureAwait(false);
                 // Null covers any download failure. The handler may already have printed the HTTP
                 // error above this message.
                 if (remotePackageACL != null)

@@ -59,6 +59,8 @@ public static class ContextProviderFactory
                 }
             }
         }
+        // LicensingService reads the context from the shared holder.
+        StatefulEntitlementResolver.Instance.Context = fallbackContext;
         return fallbackContext;
     }
 

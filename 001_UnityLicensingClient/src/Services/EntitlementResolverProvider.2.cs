@@ -12,10 +12,11 @@ namespace Unity.Licensing.Client.Services
         {
             public InvalidEntitlementGroup(string path, EntitlementGroupError validationError)
             {
+                // Derived from the path, so the same bad file keeps its identifier across reloads.
                 this.Identifier = string.Format(
                     "{0}{1}",
                     nameof(InvalidEntitlementGroup),
-                    Guid.NewGuid().ToString("D"));
+                    new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(path)))).ToString("D"));
 
                 this.Entitlements = new List<Entitlement>();
 
@@ -27,7 +28,7 @@ namespace Unity.Licensing.Client.Services
                     ? licenseFileInfo.LastWriteTimeUtc 
                     : DateTime.UtcNow; // If the file doesn't exist we assume now
 
-                this.ValidationErrors = new List<EntitlementGroupError>
+                this.ValidationErrors = new HashSet<EntitlementGroupError>
                 {
                     validationError
                 };
@@ -37,7 +38,7 @@ namespace Unity.Licensing.Client.Services
             public DateTime? ValidFrom => null;
             public DateTime? ValidTo => null;
             public DateTime? UpdateDate => null;
-            public string LicenseType => k_Unknown;
+            public EntitlementResolver.License.Xml.Schema.LicenseType? LicenseType => EntitlementResolver.License.Xml.Schema.LicenseType.Unspecified;
             public string ProductName => k_Unknown;
         }
     }

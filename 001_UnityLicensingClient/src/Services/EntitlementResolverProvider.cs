@@ -173,7 +173,7 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
     /// group keep the license. All() is true for an empty list, so a license with no groups fails
     /// with ValidityEnd.
     /// </summary>
-    private static Result DefaultFilter(UnityLicense unityLicense)
+    internal static Result DefaultFilter(UnityLicense unityLicense)
     {
         if(unityLicense.LicenseType != LicenseType.Unspecified)
             return Result.Ok();
@@ -577,4 +577,20 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
 
     private readonly ManualResetEventSlim m_FirstLoadCompletedEvent = new();
     const int k_FirstLoadTimeoutMs = 5_000; // 5 seconds timeout for the first load to complete
+
+    /// <summary>
+    /// A license file that could not be read: reported with its error, grants nothing.
+    /// </summary>
+    partial class InvalidEntitlementGroup
+    {
+        const string k_Unknown = "Unknown";
+
+        public string Identifier { get; set; }
+        public string? IdentifierHash => null;
+        public IEnumerable<Entitlement> Entitlements { get; set; }
+        public string Path { get; set; }
+        public DateTime LastUpdateTime { get; set; }
+        public DateTime? SubscriptionEndDate => null;
+        public ISet<EntitlementGroupError> ValidationErrors { get; set; }
+    }
 }

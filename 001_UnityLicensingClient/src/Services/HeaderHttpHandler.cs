@@ -12,6 +12,13 @@ namespace Unity.Licensing.Client.Services
     /// </summary>
     internal class HeaderHttpHandler : DelegatingHandler
     {
+        /// <summary>
+        /// For the HTTP client factory, which sets the inner handler itself.
+        /// </summary>
+        public HeaderHttpHandler()
+        {
+        }
+
         public HeaderHttpHandler(HttpMessageHandler innerHandler)
             : base(innerHandler)
         {

@@ -2,9 +2,12 @@
  * Shape of a JSON error body. HttpConsoleHandler prints its Title and Detail when either one is
  * present.
  */
-namespace Unity.Licensing.Client.Services
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace Unity.Licensing.Infrastructure
 {
-    class ProblemDetails
+    public class ProblemDetails
     {
         public string Type { get; set; }
 
@@ -15,5 +18,13 @@ namespace Unity.Licensing.Client.Services
         public string Detail { get; set; }
 
         public string Instance { get; set; }
+
+        /// <summary>
+        /// Members beyond the standard ones, e.g. a service-specific errorCode.
+        /// </summary>
+        [JsonExtensionData]
+        public IDictionary<string, object> Extensions { get; set; } = new Dictionary<string, object>();
+
+        public override string ToString() => $"{Title}: {Detail}";
     }
 }

@@ -82,9 +82,9 @@ public class ReturnEntitlementGroupService : IReturnEntitlementGroupService
         var group = allResolvedEntitlementGroups.First(x => x.IdentifierEquals(entitlementGroupId));
         var operationResult = group.LicenseType switch
         {
-            LicenseType.Ulf => await ReturnUlfLicense(ct),
+            LicenseType.ULF => await ReturnUlfLicense(ct),
             LicenseType.Floating => Result.Fail(k_UnknownLicenseTypeErrorCode, "Floating license return is not supported", entitlementGroupId),
-            LicenseType.Borrowed => Result.Fail(k_UnknownLicenseTypeErrorCode, "Borrow license return is not supported", entitlementGroupId),
+            LicenseType.Borrow => Result.Fail(k_UnknownLicenseTypeErrorCode, "Borrow license return is not supported", entitlementGroupId),
             LicenseType.Assigned => throw new ArgumentException("Assigned license can not be returned from this method"),
             _ => Result.Fail(k_UnknownEntitlementGroupErrorCode, "License type is unknown", entitlementGroupId)
         };

@@ -27,6 +27,10 @@ namespace Unity.Licensing.Server.Shared.Contracts
         Unknown,
         Created,
         Renewed,
-        Revoked
+        Revoked,
+        Acquired,
+        Borrowed,
+        NotActivated,
+        NotFound
     }
 }

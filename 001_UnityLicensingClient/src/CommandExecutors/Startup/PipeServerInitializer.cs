@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Unity.Licensing.Client.Services;
+using Unity.Licensing.Client.Services.Analytics;
 using Unity.Licensing.Client.Services.Package;
 
 namespace Unity.Licensing.Client.CommandExecutors.Startup;
@@ -52,6 +53,10 @@ public class PipeServerInitializer : BaseInitializer
         var offlineValidityEndingPeriodicNotifierService = ServiceProvider.GetService<ILicenseOfflineValidityEndingPeriodicNotifierService>();
         AddDisposable(offlineValidityEndingPeriodicNotifierService);
         offlineValidityEndingPeriodicNotifierService?.Start();
+            
+        var optOutConfigPeriodicUpdateService = ServiceProvider.GetService<IOptOutConfigPeriodicUpdateService>();
+        AddDisposable(optOutConfigPeriodicUpdateService);
+        optOutConfigPeriodicUpdateService?.Start();
             
         var packageService = ServiceProvider.GetService<IPackageService>();
         AddDisposable(packageService);

@@ -9,5 +9,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
     public abstract class Controller<TMessage> : IController where TMessage : Message
     {
         public abstract Response HandleRequest(TMessage request, CancellationToken ct = default);
+
+        Response IController.HandleRequest(Message request, CancellationToken cancellationToken) => HandleRequest((TMessage)request, cancellationToken);
     }
 }

@@ -46,7 +46,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
 
             // Refreshes local entitlement state from the newly activated license while the watcher
             // is still locked.
-            var updateResolverResult = m_EntitlementResolverProvider.UpdateResolver(updateSource: UpdateResolverSource.Unknown);
+            var updateResolverResult = m_EntitlementResolverProvider.UpdateResolver(source: UpdateResolverSource.Unknown);
             if (!updateResolverResult.Success)
             {
                 // Reports 500 although the activation itself succeeded, so callers can tell the

@@ -126,7 +126,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
             m_Logger.LogDebug($"Updating resolver.");
             // Runs whatever the update outcome, so partial or failed updates still refresh local
             // state.
-            var updateResolverResult = m_EntitlementResolverProvider.UpdateResolver(updateSource: UpdateResolverSource.UpdateLicenseOperation);
+            var updateResolverResult = m_EntitlementResolverProvider.UpdateResolver(source: UpdateResolverSource.UpdateLicenseOperation);
             m_Logger.LogDebug($"Resolver updated");
 
             // Every task has already finished by this point, so reading Result here does not

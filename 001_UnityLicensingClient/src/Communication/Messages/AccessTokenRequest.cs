@@ -1,11 +1,11 @@
 #nullable disable
 
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Sent by a client to hand over an access token.
     /// </summary>
-    internal class AccessTokenRequest : Message
+    public class AccessTokenRequest : Message
     {
         public const string RequestMessageType = "AccessTokenRequest";
 

@@ -2,12 +2,12 @@ using System.Collections.Generic;
 
 #nullable disable
 
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Lists the entitlement names the client is asking about.
     /// </summary>
-    internal class EntitlementsRequest : Message
+    public class EntitlementsRequest : Message
     {
         public const string RequestMessageType = "EntitlementsRequest";
 

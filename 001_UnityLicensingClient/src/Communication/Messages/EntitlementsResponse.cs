@@ -2,12 +2,12 @@ using System.Collections.Generic;
 
 #nullable disable
 
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Holds a value for each requested entitlement name, keyed by that name.
     /// </summary>
-    internal class EntitlementsResponse : Response
+    public class EntitlementsResponse : Response
     {
         public const string ResponseMessageType = "EntitlementsResponse";
 

@@ -1,11 +1,11 @@
 #nullable disable
 
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Sent by a client to give back a license, identified by its access token.
     /// </summary>
-    internal class ReturnLicenseRequest : Message
+    public class ReturnLicenseRequest : Message
     {
         public const string RequestMessageType = "ReturnLicenseRequest";
 

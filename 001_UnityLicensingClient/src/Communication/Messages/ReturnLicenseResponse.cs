@@ -1,9 +1,9 @@
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Reply to a ReturnLicenseRequest, carrying no fields beyond the base Response.
     /// </summary>
-    internal class ReturnLicenseResponse : Response
+    public class ReturnLicenseResponse : Response
     {
         public const string ResponseMessageType = "ReturnLicenseResponse";
     }

@@ -1,9 +1,9 @@
-namespace Unity.Licensing.Client.Communication.Messages
+namespace Unity.Licensing.Ipc.Messages
 {
     /// <summary>
     /// Reply to an UpdateLicenseRequest, carrying no fields beyond the base Response.
     /// </summary>
-    internal class UpdateLicenseResponse : Response
+    public class UpdateLicenseResponse : Response
     {
         public const string ResponseMessageType = "UpdateLicenseResponse";
     }

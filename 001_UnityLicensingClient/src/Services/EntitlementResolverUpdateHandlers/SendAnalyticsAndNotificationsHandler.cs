@@ -32,7 +32,7 @@ public class SendAnalyticsAndNotificationsHandler : IEntitlementResolverProvider
             {
                 if (ShouldSendAnalytics(change))
                 {
-                    if (entitlementGroup.ValidationErrors?.Contains(EntitlementGroupError.ContextValidationFail) ?? false)
+                    if (entitlementGroup.ValidationErrors?.Contains(EntitlementGroupError.LicenseInvalidBindings) ?? false)
                     {
                         var contextValidation = m_ContextValidator.GetContextValidation(entitlementGroup);
                         if (contextValidation.NoLicenseContextKeySupported || !contextValidation.IsValid)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License;
 using Unity.Licensing.EntitlementResolver.Ulf;
@@ -25,10 +26,22 @@ namespace Unity.Licensing.Client.Services.Helpers
         }
 
         /// <summary>
-        /// Files are handled in the given order; one bad file is recorded and does not stop the
-        /// rest.
+        /// Maps without logging, for callers that have no mapper instance.
         /// </summary>
-        public virtual Result MapLicenseFilesToResult(IEnumerable<string> files, bool ignoreUlfLicenseFiles = false)
+        public static Result MapLicenseFilesToResult(IEnumerable<string> files,
+            ILicensePublicKeyCertificateStore publicKeyCertificateStore, bool byPassChecksumErrors)
+        {
+            return new LicenseFilesMapper(NullLogger<LicenseFilesMapper>.Instance, publicKeyCertificateStore)
+                .MapLicenseFilesToResult(files, byPassChecksumErrors: byPassChecksumErrors);
+        }
+
+        /// <summary>
+        /// Files are handled in the given order; one bad file is recorded and does not stop the
+        /// rest. With <paramref name="byPassChecksumErrors"/>, an XML license whose signature does
+        /// not verify is still mapped, without any entitlement (<see cref="UnityLicense.ReadUnverified"/>),
+        /// so that it can be cleaned.
+        /// </summary>
+        public virtual Result MapLicenseFilesToResult(IEnumerable<string> files, bool ignoreUlfLicenseFiles = false, bool byPassChecksumErrors = false)
         {
             var result = new Result();
             foreach (var licenseFile in files)
@@ -61,8 +74,18 @@ namespace Unity.Licensing.Client.Services.Helpers
                             break;
                         case ".xml":
 
-                            result.Licenses.Add(UnityLicense.GetLicense(licenseFile,
-                                m_PublicKeyCertificateStore.UnityPublicCertificate));
+                            UnityLicense license;
+                            try
+                            {
+                                license = UnityLicense.GetLicense(licenseFile,
+                                    m_PublicKeyCertificateStore.UnityPublicCertificate);
+                            }
+                            catch (InvalidDataException) when (byPassChecksumErrors)
+                            {
+                                license = UnityLicense.ReadUnverified(licenseFile);
+                            }
+
+                            result.Licenses.Add(license);
                             m_Logger.LogInformation("Successfully parsed license {LicenseFile}",
                                 licenseFile);
                             break;
@@ -77,13 +100,11 @@ namespace Unity.Licensing.Client.Services.Helpers
                     // Corrupt file content is told apart from any other parsing failure.
                     if (exception is InvalidDataException)
                     {
-                        // Adding throws if the same path appears twice and fails both times, since
-                        // keys must be unique.
-                        result.NotMappedLicenses.Add(licenseFile, EntitlementGroupError.LicenseFileCorrupted);
+                        result.NotMappedLicenses[licenseFile] = EntitlementGroupError.LicenseFileCorrupted;
                     }
                     else
                     {
-                        result.NotMappedLicenses.Add(licenseFile, EntitlementGroupError.InternalError);
+                        result.NotMappedLicenses[licenseFile] = EntitlementGroupError.InternalError;
                     }
 
                     m_Logger.LogError(exception, "Exception caught while parsing license {LicenseFile}",

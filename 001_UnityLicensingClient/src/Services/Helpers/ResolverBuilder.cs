@@ -5,7 +5,8 @@ using System.Diagnostics;
 using System.Linq;
 using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License;
-using Unity.Licensing.EntitlementResolver.LegacyLicense;
+using Microsoft.Extensions.Logging.Abstractions;
+using Unity.Licensing.EntitlementResolver.Ulf;
 using Unity.Licensing.Infrastructure;
 
 namespace Unity.Licensing.Client.Services.Helpers
@@ -22,7 +23,7 @@ namespace Unity.Licensing.Client.Services.Helpers
             var stopwatch = Stopwatch.StartNew();
             var compositeResolver = new CompositeResolver();
             // The legacy license can be null. It's handled in the BuildLegacyResolver
-            var legacyResolver = BuildLegacyResolver(mapperResult.LegacyLicense);
+            var legacyResolver = BuildLegacyResolver(mapperResult.UlfLicense);
             compositeResolver.ChildResolvers.Add(legacyResolver);
 
             // unityResolver can be null. If there aren't any license resolver.
@@ -32,12 +33,12 @@ namespace Unity.Licensing.Client.Services.Helpers
                 compositeResolver.ChildResolvers.Add(unityResolver);
             }
 
-            k_Log.Info($"Processed {mapperResult.Licenses.Count + (mapperResult.LegacyLicense == null ? 0 : 1)} license files in {stopwatch.Elapsed}");
+            k_Log.Info($"Processed {mapperResult.Licenses.Count + (mapperResult.UlfLicense == null ? 0 : 1)} license files in {stopwatch.Elapsed}");
 
             return compositeResolver;
         }
 
-        public static LegacyUnityLicenseResolver BuildLegacyResolver(LegacyUnityLicense legacyLicense)
+        public static UlfLicenseResolver BuildLegacyResolver(UlfLicense legacyLicense)
         {
             if (legacyLicense != null)
             {
@@ -45,7 +46,7 @@ namespace Unity.Licensing.Client.Services.Helpers
             }
 
             // Note: This handles legacyLicense being null as well. In that case the LegacyUnityLicenseResolver won't provide any entitlements.
-            var legacyResolver = new LegacyUnityLicenseResolver(legacyLicense);
+            var legacyResolver = new UlfLicenseResolver(legacyLicense, ServiceLocator.GetService<IContextValidator>());
             return legacyResolver;
         }   
 
@@ -82,7 +83,7 @@ namespace Unity.Licensing.Client.Services.Helpers
                 return null;
             }
 
-            var unityResolver = new UnityLicenseResolver(validLicenses);
+            var unityResolver = new UnityLicenseResolver(NullLogger<UnityLicenseResolver>.Instance, validLicenses, ServiceLocator.GetService<IContextValidator>());
             filteredOut.AddRange(unityResolver.FilteredOutEntitlementGroups);
 
             return unityResolver;

@@ -106,8 +106,6 @@ namespace Unity.Licensing.Client.Services.LicenseActivation
                     return Result.Fail<string>(error);
                 }
 
-                m_PlatformPermissionService.DropDirectoryOwnership(folderPath);
-
                 // Only a non-zero exit code is logged; a null code is taken as nothing to report.
                 int? exitCode = m_PlatformPermissionService.DropDirectoryOwnership(folderPath);
                 if (exitCode != null && exitCode != 0)

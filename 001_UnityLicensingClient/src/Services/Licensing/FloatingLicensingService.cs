@@ -477,25 +477,30 @@ namespace Unity.Licensing.Client.Services.Licensing
         /// Builds the JSON body sent with every lease request: the configured user and machine
         /// identifier keys plus the provider's floating-license context.
         /// </summary>
-        ClientContext GetClientContext()
+        ClientContext GetClientContext() => GetClientContext(m_Configuration, m_ContextProvider);
+
+        /// <summary>
+        /// Shared with the replication service, which sends the same body to the sync route.
+        /// </summary>
+        internal static ClientContext GetClientContext(LicensingServiceConfiguration configuration, IContextProvider contextProvider)
         {
             // We need to check first that the machineID is not empty.
-            // m_ContextProvider.TryGetValue can return true even if the machineId is empty
-            if (m_ContextProvider.TryGetValue("Legacy.MachineBinding5", out var machineId))
+            // contextProvider.TryGetValue can return true even if the machineId is empty
+            if (contextProvider.TryGetValue("Legacy.MachineBinding5", out var machineId))
             {
                 // Only a null value triggers the switch. The new key is written into the shared
                 // configuration, so it remains in effect for this and every later request.
                 if (machineId == null)
                 {
                     // Lets try other machine identifier key, this one is unique enough to take it as example.
-                    m_Configuration.ClientContextConfiguration.MachineIdentifierKey = "Legacy.MachineBinding1";
+                    configuration.ClientContextConfiguration.MachineIdentifierKey = "Legacy.MachineBinding1";
                 }
             }
 
             return new ClientContext(
-                m_Configuration.ClientContextConfiguration.UserIdentifierKey,
-                m_Configuration.ClientContextConfiguration.MachineIdentifierKey,
-                m_ContextProvider.GetContextForFloatingLicense());
+                configuration.ClientContextConfiguration.UserIdentifierKey,
+                configuration.ClientContextConfiguration.MachineIdentifierKey,
+                contextProvider.GetContextForFloatingLicense());
         }
 
         /// <summary>

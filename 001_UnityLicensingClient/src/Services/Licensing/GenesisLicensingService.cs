@@ -410,6 +410,9 @@ namespace Unity.Licensing.Client.Services.Licensing
             // CopyToAsync reads from the current position, so the source stream must already be
             // rewound to 0, as GenerateAlf and SetUlfRequestFromFile both do.
             await transaction.LicenseRequestStream.CopyToAsync(ulfStreamForSecondRequest, ct);
+            // Both streams end at EOF after the copy; rewound so each request sends the whole document.
+            transaction.LicenseRequestStream.Position = 0;
+            ulfStreamForSecondRequest.Position = 0;
 
             var response = await m_GenesisClient.SendLicenseData(transaction.LicenseRequestStream, transaction.Command, transaction.TxId, ct);
 

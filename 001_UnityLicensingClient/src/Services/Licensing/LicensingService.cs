@@ -62,7 +62,7 @@ namespace Unity.Licensing.Client.Services.Licensing
             errorMessage = null;
             // With an invalid configuration the base address stays unset, so later relative
             // requests fail.
-            if (!m_Configuration.IsValid)
+            if (!m_Configuration.IsValid(out _))
             {
                 errorMessage = "Invalid configuration for licensing. Make sure the licensingServiceBaseUrl configuration is a valid URL";
                 return false;

@@ -68,7 +68,7 @@ public sealed class NotificationHub : INotificationHub, IDisposable
         m_Logger.LogDebug("Notification client disconnected");
     }
 
-    public async Task SendNotification<TNotification>(TNotification notification, IPipeContext? optionalTargetPipe = null) where TNotification : Notification
+    public async Task SendNotification<TNotification>(TNotification notification, IPipeContext? optionalTargetPipe = null) where TNotification : global::Unity.Licensing.Ipc.Notifications.Notification
     {
         // With no clients, the method returns before waiting on the lock.
         if (m_Connections.Count == 0)

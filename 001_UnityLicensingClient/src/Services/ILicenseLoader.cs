@@ -1,0 +1,12 @@
+using Unity.Licensing.EntitlementResolver.License;
+
+namespace Unity.Licensing.Client.Services
+{
+    /// <summary>
+    /// Loads a signed licence file.
+    /// </summary>
+    public interface ILicenseLoader
+    {
+        UnityLicense GetEntitlementLicense(string licenseFilePath);
+    }
+}

@@ -1,0 +1,15 @@
+using Unity.Licensing.Genesis.Authentication;
+
+namespace Unity.Licensing.Genesis
+{
+    public interface IGenesisClientFactory
+    {
+        IGenesisClient CreateFromLogin(string username, string password);
+
+        IGenesisClient CreateFromToken(string token);
+
+        IGenesisClient CreateFromTokenCache();
+
+        IGenesisClient CreateFromAuthProvider(IAuthenticationTokenProvider provider);
+    }
+}
