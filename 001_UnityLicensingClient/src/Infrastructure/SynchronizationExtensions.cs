@@ -9,9 +9,9 @@ namespace Unity.Licensing.Infrastructure
         /// <summary>
         /// Enters the semaphore and returns an object that releases it on Dispose.
         /// </summary>
-        public static IDisposable Lock(this SemaphoreSlim semaphore)
+        public static IDisposable Lock(this SemaphoreSlim semaphore, CancellationToken ct = default)
         {
-            semaphore.Wait();
+            semaphore.Wait(ct);
             return DisposableHelper.Disposable(() => semaphore.Release());
         }
 

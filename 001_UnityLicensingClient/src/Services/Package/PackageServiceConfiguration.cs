@@ -15,8 +15,26 @@ namespace Unity.Licensing.Client.Services.Package
         internal const string PackageAccessControlListUpdateIntervalHoursConfigKey = "packageAccessControlListUpdateIntervalHours";
         internal const string PackageAccessControlListUpdateRetryCountConfigKey = "packageAccessControlListUpdateRetryCount";
 
-        const int k_DefaultUpdateIntervalHours = 24;
-        const int k_DefaultUpdateRetryCount = 3;
+        /// <summary>
+        /// Held between 1 hour and 30 days, so a zero interval cannot make the refresh spin.
+        /// </summary>
+        internal BoundedConfig<int> k_UpdateIntervalHours = new BoundedConfig<int>
+        {
+            Key = PackageAccessControlListUpdateIntervalHoursConfigKey,
+            Units = "hours",
+            Min = 1,
+            Max = 720,
+            Default = 24
+        };
+
+        internal BoundedConfig<int> k_UpdateRetryCount = new BoundedConfig<int>
+        {
+            Key = PackageAccessControlListUpdateRetryCountConfigKey,
+            Units = "retries",
+            Min = 0,
+            Max = 10,
+            Default = 3
+        };
 
         readonly IServicesConfiguration m_ServicesConfiguration;
         readonly ILogger<PackageServiceConfiguration> m_Logger;
@@ -59,10 +77,10 @@ namespace Unity.Licensing.Client.Services.Package
         public Uri PackageAccessControlListBaseUrl => m_PackageAccessControlListBaseUrl.Value;
 
         public TimeSpan PackageEntitlementsUpdateInterval =>
-            TimeSpan.FromHours(m_ServicesConfiguration.GetConfigurationOrDefault(PackageAccessControlListUpdateIntervalHoursConfigKey, k_DefaultUpdateIntervalHours));
+            TimeSpan.FromHours(k_UpdateIntervalHours.GetConfigurationOrDefault(m_ServicesConfiguration, m_Logger));
 
         public int PackageEntitlementsUpdateRetryCount =>
-            m_ServicesConfiguration.GetConfigurationOrDefault(PackageAccessControlListUpdateRetryCountConfigKey, k_DefaultUpdateRetryCount);
+            k_UpdateRetryCount.GetConfigurationOrDefault(m_ServicesConfiguration, m_Logger);
 
         /// <summary>
         /// The message holds what was logged while resolving the URL.
