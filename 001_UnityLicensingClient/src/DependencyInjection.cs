@@ -389,7 +389,8 @@ namespace Unity.Licensing.Client
                     .WithConfiguration(new ConfigurationBuilder().AddConfigurationToMappedKey(
                         new MappedKeyConfigurationSource(p.GetService<IConfiguration>())
                             .AddMapping("licensingDisableAnalytics", "Analytics::IsDisabled")
-                            .AddMapping("optOutAnalyticsCache", "Analytics::OptOut")).Build())
+                            .AddMapping("optOutAnalyticsCache", "Analytics::OptOut")
+                            .AddMapping("analyticsExportUrl", AnalyticConfiguration.BigQueryExportUrlConfigKey)).Build())
                     .WithCommonHeader(commonHeader)
                     .WithCorrelationId(correlationId)
                     .WithOptOutExemptList(new HashSet<string>{

@@ -19,7 +19,7 @@ namespace Unity.Licensing.Client
 
             try
             {
-                var result = Parser.Default.ParseArguments<Options>(args);
+                var result = new Parser(settings => { settings.AllowMultiInstance = true; settings.HelpWriter = Console.Error; }).ParseArguments<Options>(args);
                 if (result is NotParsed<Options> notParsed)
                 {
                     // Help or version requests are reported as not parsed, yet they count as

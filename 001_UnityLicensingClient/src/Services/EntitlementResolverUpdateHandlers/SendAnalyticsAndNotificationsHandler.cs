@@ -124,6 +124,7 @@ public class SendAnalyticsAndNotificationsHandler : IEntitlementResolverProvider
             EntitlementGroupChangeReason.MachineBindingsDataUpdated => true,
             EntitlementGroupChangeReason.EntitlementGroupDataUpdated =>true,
             EntitlementGroupChangeReason.EntitlementGroupErrorChanged => true,
+            EntitlementGroupChangeReason.ValidationErrorsModified => true,
             _ => false
         };
     }

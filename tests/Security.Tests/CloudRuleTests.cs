@@ -1,0 +1,178 @@
+using System.Net;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Unity.Licensing.Client;
+using Unity.Licensing.Client.Services;
+using Unity.Licensing.Client.Services.LicenseActivation;
+using Unity.Licensing.Client.Services.Licensing;
+using Unity.Licensing.Genesis.Authentication;
+using Unity.Licensing.Genesis.Models;
+using Xunit;
+using ManualLicenseActivationRequest = Unity.Licensing.Ipc.Messages.ManualLicenseActivationRequest;
+
+namespace Security.Tests;
+
+/// <summary>
+/// Cloud licensing rules (issue 4), through the services as the program's own DI joins them; the
+/// cloud answers come from a handler given to the "GenesisClient" HTTP client.
+/// </summary>
+public class CloudRuleTests
+{
+    sealed class CloudHandler : HttpMessageHandler
+    {
+        readonly Func<HttpRequestMessage, HttpResponseMessage> m_Answer;
+        public List<string> Requests { get; } = new();
+
+        public CloudHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) => m_Answer = answer;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {request.Headers.Authorization}");
+            return Task.FromResult(m_Answer(request));
+        }
+    }
+
+    static HttpResponseMessage Reply(int status, string mediaType, string body)
+        => new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
+
+    static ServiceProvider Build(TestHome home, Options options, CloudHandler handler = null)
+    {
+        foreach (var key in new[] { "core", "license", "activation", "identity" })
+        {
+            home.Set("UNITY_LICENSING_" + key, "http://127.0.0.1:9");
+        }
+        var services = new ServiceCollection().ConfigureServices(options, TextWriter.Null);
+        services.AddHttpClient("GenesisClient")
+            .ConfigurePrimaryHttpMessageHandler(() => handler ?? new CloudHandler(_ => throw new InvalidOperationException("no cloud call expected")));
+        return services.BuildServiceProvider();
+    }
+
+    [Fact]
+    public void AlfRequest_IsWrittenFromThisMachineContext_OnlyToAnAlfPath()
+    {
+        using var home = new TestHome();
+        using var provider = Build(home, new Options { GenerateAlfFile = true });
+        var service = provider.GetRequiredService<IManualLicenseActivationService>();
+        var path = Path.Combine(home.Path, "requests", "machine.alf");
+
+        var written = service.ProcessAlfGenerationRequest(path, "2022.3.1f1");
+        var refused = service.ProcessAlfGenerationRequest(Path.Combine(home.Path, "machine.ALF"), "2022.3.1f1");
+
+        Assert.True(written.Success, written.Error);
+        Assert.Equal(path, written.Value);
+        var alf = File.ReadAllText(path);
+        Assert.Contains("2022.3.1f1", alf);
+        Assert.Contains(provider.GetRequiredService<MachineIdGenerator>().GetMachineId(), alf);
+        Assert.False(refused.Success);
+        Assert.Equal("Invalid file path, it must have file extension .alf", refused.Error);
+    }
+
+    [Fact]
+    public void EntitlementActivationRequest_IsWrittenInTheAskedFolder_WithProductAndMachineId()
+    {
+        using var home = new TestHome();
+        using var provider = Build(home, new Options { GenerateActivationFile = true });
+        var service = provider.GetRequiredService<IManualLicenseActivationService>();
+        var folder = Path.Combine(home.Path, "activation");
+
+        var written = service.ProcessEntitlementActivationRequest(
+            new ManualLicenseActivationRequest { FilePath = folder, ProductName = "Editor", ProductVersion = "6000.0.1" });
+        var refused = service.ProcessEntitlementActivationRequest(
+            new ManualLicenseActivationRequest { FilePath = folder, ProductName = " ", ProductVersion = "6000.0.1" });
+
+        Assert.True(written.Success, written.Error);
+        Assert.Equal(Path.Combine(folder, "licenseActivationFile.alf"), written.Value);
+        var request = File.ReadAllText(written.Value);
+        Assert.Contains("Editor", request);
+        Assert.Contains("6000.0.1", request);
+        Assert.Contains(provider.GetRequiredService<MachineIdGenerator>().GetMachineId(), request);
+        Assert.Equal("Product name can't be empty.", refused.Error);
+    }
+
+    [Theory]
+    [InlineData(403, "application/problem+json", "{\"title\":\"Denied\",\"detail\":\"no seat\",\"status\":403,\"errorCode\":20130}", 20130, "Denied: no seat")]
+    [InlineData(409, "application/problem+json", "{\"title\":\"Denied\",\"detail\":\"no seat\",\"status\":409}", 409, "Denied: no seat")]
+    [InlineData(400, "application/json", "{\"full_messages\":[\"serial invalid\",\"try again\"]}", 400, "serial invalid, try again")]
+    [InlineData(400, "text/html", "<p>Error [20100] not assigned</p>", 20100, "<p>Error [20100] not assigned</p>")]
+    [InlineData(404, "text/html", "<p>gone</p>", 404, "/licenses/v1/seats) failed [404 Not Found]: <p>gone</p>")]
+    public async Task CloudRefusal_MapsToCodeAndMessage(int status, string mediaType, string body, int code, string message)
+    {
+        using var home = new TestHome();
+        var handler = new CloudHandler(_ => Reply(status, mediaType, body));
+        using var provider = Build(home, new Options { ShowSeats = true, AccessToken = "tok" }, handler);
+
+        var result = await provider.GetRequiredService<IGenesisLicensingService>().GetSeats(new GetSeatsRequest());
+
+        Assert.False(result.Success);
+        Assert.Equal(code, result.Code);
+        Assert.EndsWith(message, result.Error);
+        Assert.Equal("GET /licenses/v1/seats Bearer tok", Assert.Single(handler.Requests));
+    }
+
+    [Theory]
+    [InlineData("serial is invalid", 20110)]
+    [InlineData("serial has reached the maximum number of activations.", 20111)]
+    [InlineData("rejected: Error [20150]", 20150)]
+    [InlineData("serial is valid from 2031-01-01", 20112)]
+    [InlineData("something else", 422)]
+    public async Task UlfTransactionRefusal_MapsItsMessageToAnActivationCode(string refusal, int code)
+    {
+        using var home = new TestHome();
+        var handler = new CloudHandler(request => request.Method == HttpMethod.Put
+            ? Reply(422, "application/json", "{\"full_messages\":[\"" + refusal + "\"]}")
+            : Reply(200, "text/xml", "<LicenseResponse><Rx>rx-1</Rx></LicenseResponse>"));
+        using var provider = Build(home, new Options { ActivateUlf = true, AccessToken = "tok" }, handler);
+
+        var result = await provider.GetRequiredService<IGenesisLicensingService>().ValidateSerialNumber("SN-1234");
+
+        Assert.Equal(code, result.Code);
+        Assert.Equal(refusal, result.Error);
+        Assert.Equal(2, handler.Requests.Count);
+    }
+
+    [Fact]
+    public async Task ReturnSeats_CountsSeatsByTheirOwnStatus_AndNoActivationLeftRemovesTheEntitlementFile()
+    {
+        using var home = new TestHome();
+        var deactivation = Reply(200, "application/json",
+            "{\"results\":[{\"seatId\":\"A\",\"statusCode\":200},{\"seatId\":\"B\",\"statusCode\":409,\"message\":\"busy\"}]}");
+        var handler = new CloudHandler(request => request.Method == HttpMethod.Patch
+            ? deactivation
+            : Reply(404, "application/problem+json", "{\"title\":\"Not found\",\"detail\":\"none\",\"status\":404,\"errorCode\":404005}"));
+        using var provider = Build(home, new Options { AccessToken = "tok" }, handler);
+        var service = provider.GetRequiredService<IReturnEntitlementGroupService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(LicensingClientPaths.UnityEntitlementLicenseFilePath)!);
+        File.WriteAllText(LicensingClientPaths.UnityEntitlementLicenseFilePath, "<license/>");
+
+        var seats = (await service.ReturnAssignedLicenses(new[] { "A", "B" })).ToList();
+
+        Assert.True(seats[0].Success);
+        Assert.Equal(("A", 200), (seats[0].Value, seats[0].Code));
+        Assert.Equal((false, "B", 409, "Seat deactivation failed with error: busy"), (seats[1].Success, seats[1].Value, seats[1].Code, seats[1].Error));
+        Assert.False(File.Exists(LicensingClientPaths.UnityEntitlementLicenseFilePath));
+
+        deactivation = Reply(403, "application/problem+json", "{\"title\":\"Denied\",\"detail\":\"not yours\",\"status\":403}");
+        var all = Assert.Single(await service.ReturnAllAssignedLicenses());
+
+        Assert.Equal((false, "All", 403, "Seat deactivation failed with error: Denied: not yours"), (all.Success, all.Value, all.Code, all.Error));
+    }
+
+    [Fact]
+    public async Task TokenRequiredCall_FailsWith401WithoutARequest_WhenThereIsNoToken()
+    {
+        using var home = new TestHome();
+        var handler = new CloudHandler(_ => Reply(401, "text/plain", "expired"));
+        using var provider = Build(home, new Options { ShowSeats = true }, handler);
+        var service = provider.GetRequiredService<IGenesisLicensingService>();
+
+        var withoutToken = await service.GetSeats(new GetSeatsRequest());
+        provider.GetRequiredService<TokenCacheManager>()
+            .AddOrUpdateToken("GenesisAccessToken", new AuthenticationToken { AccessToken = "cached", ExpiresIn = 600 });
+        var refusedToken = await service.GetSeats(new GetSeatsRequest());
+        var afterRefusal = await service.GetSeats(new GetSeatsRequest());
+
+        Assert.Equal((401, 401, 401), (withoutToken.Code, refusedToken.Code, afterRefusal.Code));
+        Assert.Equal("No valid access token found in the token cache.", withoutToken.Error);
+        Assert.Equal("GET /licenses/v1/seats Bearer cached", Assert.Single(handler.Requests));
+    }
+}
