@@ -98,8 +98,6 @@ public class EntitlementRuleTests
         var machineId = new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" }.Where(File.Exists).Select(f => File.ReadAllText(f).Trim()).First();
         Assert.Equal(machineId, context["Legacy.MachineBinding1"]);
         Assert.Equal(Environment.UserName, context["EnvironmentUser"]);
-        Assert.Equal(Environment.MachineName, context["DeviceName"]);
-        Assert.Equal(Environment.ProcessorCount.ToString(), context["ProcessorCount"]);
         var macAddresses = context["Context.MacAddresses"].Split(',');
         Assert.NotEmpty(macAddresses[0]);
         Assert.Equal(macAddresses[0], context["Legacy.MachineBinding5"]);

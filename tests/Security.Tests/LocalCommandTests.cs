@@ -43,8 +43,8 @@ public class LocalCommandTests
     }
 
     [Theory]
-    [InlineData("--help", "Display this help screen.")]
-    [InlineData("--version", "1.17.2")]
+    [InlineData("--help", @"--showContext .*\n(.*\n)*  --version +Display version information\.")]
+    [InlineData("--version", @"^\S+ \d+\.\d+\.\d+\s*$")]
     public void HelpAndVersion_PrintAndExitZero(string option, string expected)
     {
         using var home = NewHome();
@@ -52,7 +52,7 @@ public class LocalCommandTests
         var (exitCode, output) = TestHome.Run(option);
 
         Assert.Equal((int)ExitCode.Ok, exitCode);
-        Assert.Contains(expected, output);
+        Assert.Matches(expected, output);
     }
 
     [Fact]

@@ -31,6 +31,8 @@ namespace Unity.Licensing.Logging.Log4Net
             var repository = LogManager.GetAllRepositories().FirstOrDefault(r => r.Name == repositoryName)
                 ?? LogManager.CreateRepository(repositoryName);
             m_Hierarchy = (Hierarchy)repository;
+            // A repository built before in this process starts again without its appenders.
+            m_Hierarchy.ResetConfiguration();
             m_Hierarchy.Root.Level = Level.All;
 
             // Read by the %property{pid} of the patterns.
