@@ -65,7 +65,8 @@ public class PipeServerTests
         {
             try
             {
-                if (!m_Task.IsCompleted)
+                // Clients are gone by now: a server with auto-shutdown stops by itself.
+                if (!m_Task.Wait(TimeSpan.FromSeconds(5)))
                 {
                     Interrupt();
                     m_Task.Wait(k_Timeout);
