@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Unity.Licensing.Client.Communication
@@ -34,11 +35,11 @@ namespace Unity.Licensing.Client.Communication
             m_Stream.Flush();
         }
 
-        public async Task WriteMessageAsync(byte[] bytes, int offset = 0, int? count = null)
+        public async Task WriteMessageAsync(byte[] bytes, int offset = 0, int? count = null, CancellationToken ct = default)
         {
             var messageBytes = GetMessageBytes(bytes, offset, count);
-            await m_Stream.WriteAsync(messageBytes, 0, messageBytes.Length);
-            await m_Stream.FlushAsync();
+            await m_Stream.WriteAsync(messageBytes, 0, messageBytes.Length, ct);
+            await m_Stream.FlushAsync(ct);
         }
 
         private byte[] GetMessageBytes(byte[] bytes, int offset, int? count)

@@ -58,37 +58,10 @@ namespace Unity.Licensing.Ipc
         /// payload runs from offset to the end of the array.
         /// </summary>
         public static void WriteMessage(this Stream stream, byte[] bytes, int offset = 0, int? count = null)
-        {
-            var messageBytes = GetMessageBytes(bytes, offset, count);
-            stream.Write(messageBytes, 0, messageBytes.Length);
-            stream.Flush();
-        }
+            => new IpcMessageWriter(stream).WriteMessage(bytes, offset, count);
 
-        public static async Task WriteMessageAsync(this Stream stream, byte[] bytes, int offset = 0, int? count = null,
+        public static Task WriteMessageAsync(this Stream stream, byte[] bytes, int offset = 0, int? count = null,
             CancellationToken ct = default)
-        {
-            var messageBytes = GetMessageBytes(bytes, offset, count);
-            await stream.WriteAsync(messageBytes, 0, messageBytes.Length, ct);
-            await stream.FlushAsync(ct);
-        }
-
-        private static byte[] GetMessageBytes(byte[] bytes, int offset, int? count)
-        {
-            if (bytes == null)
-                throw new ArgumentNullException(nameof(bytes));
-            if (offset < 0 || offset >= bytes.Length)
-                throw new ArgumentOutOfRangeException(nameof(offset), offset,
-                    $"{nameof(offset)} parameter must be between zero and the size of the {nameof(bytes)} parameter");
-
-            var c = count ?? bytes.Length - offset;
-            if (c < 0 || offset + c > bytes.Length)
-                throw new ArgumentOutOfRangeException(nameof(count), count,
-                    $"{nameof(count)} parameter must be between zero and the remaining size of the {nameof(bytes)} parameter");
-
-            var messageBytes = new byte[c + 1];
-            Array.Copy(bytes, offset, messageBytes, 0, c);
-            messageBytes[c] = k_MessageDelimiter;
-            return messageBytes;
-        }
+            => new IpcMessageWriter(stream).WriteMessageAsync(bytes, offset, count, ct);
     }
 }
