@@ -1,7 +1,7 @@
 /*
- * Stand-in for every remote server the licensing client calls, for local runs and tests only
- * (services.md section 8): floating licence server, cloud licensing, sign-in, remote
- * configuration, package access list, audit and analytics, all on one 127.0.0.1 port.
+ * Stand-in for every remote server the licensing client calls, for local runs and tests only:
+ * floating licence server, cloud licensing, sign-in, remote configuration, package access list,
+ * audit and analytics, all on one 127.0.0.1 port.
  * Licence routes refuse every request: no licence, lease or signed file is ever handed out.
  * Every request is written as one JSON line (method, path, status, body excerpt) to the log file.
  */
@@ -85,14 +85,14 @@ namespace Stubs
         // Path prefixes of the services that would hand out a licence, lease or signed file.
         static readonly string[] k_LicencePrefixes =
         {
-            "/v1/license",       // floating leases and borrow (8.1)
-            "/v1/activation",    // floating sessions and remote entitlements (8.1)
-            "/v2/license",       // replication (8.2)
-            "/licenses",         // seats and licence for context (8.3)
-            "/update/poll",      // ULF poll (8.3)
-            "/api/transactions", // ULF transactions (8.3)
-            "/license.fcgi",     // ULF activation (8.3)
-            "/packages",         // package access control list (8.5)
+            "/v1/license",       // floating leases and borrow
+            "/v1/activation",    // floating sessions and remote entitlements
+            "/v2/license",       // replication
+            "/licenses",         // seats and licence for context
+            "/update/poll",      // ULF poll
+            "/api/transactions", // ULF transactions
+            "/license.fcgi",     // ULF activation
+            "/packages",         // package access control list
         };
 
         static readonly JsonDocumentOptions k_JsonFileOptions = new JsonDocumentOptions

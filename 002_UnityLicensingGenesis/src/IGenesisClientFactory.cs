@@ -1,5 +1,3 @@
-using Unity.Licensing.Genesis.Authentication;
-
 namespace Unity.Licensing.Genesis
 {
     public interface IGenesisClientFactory
@@ -9,7 +7,5 @@ namespace Unity.Licensing.Genesis
         IGenesisClient CreateFromToken(string token);
 
         IGenesisClient CreateFromTokenCache();
-
-        IGenesisClient CreateFromAuthProvider(IAuthenticationTokenProvider provider);
     }
 }

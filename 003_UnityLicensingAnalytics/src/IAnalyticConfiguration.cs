@@ -7,8 +7,6 @@ namespace Unity.Licensing.Analytics
         /// </summary>
         string BigQueryExportUrl { get; }
 
-        int BigQueryScheduledDelayMilliseconds { get; }
-
         /// <summary>
         /// Nothing is collected or sent.
         /// </summary>

@@ -27,8 +27,7 @@ namespace Unity.Licensing.EntitlementResolver
         /// </summary>
         public static X509Certificate2 LoadEmbeddedCertificate(string path, string? password = null)
         {
-            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(LicensePublicKeyCertificateStore), path)
-                ?? throw new InvalidOperationException("Embedded certificate not found: " + path);
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(LicensePublicKeyCertificateStore), path)!;
             using var memoryStream = new MemoryStream();
             stream.CopyTo(memoryStream);
             return new X509Certificate2(memoryStream.ToArray(), password);

@@ -108,7 +108,7 @@ namespace Unity.Licensing.Platform
                 }
 
                 m_IsHoldingMutex = true;
-                m_Logger?.LogInformation("Mutex acquired for queue {Name}", m_Name);
+                m_Logger.LogInformation("Mutex acquired for queue {Name}", m_Name);
                 try
                 {
                     OnMutexAcquired?.Invoke(this, EventArgs.Empty);
@@ -118,12 +118,12 @@ namespace Unity.Licensing.Platform
                 {
                     m_IsHoldingMutex = false;
                     mutex.ReleaseMutex();
-                    m_Logger?.LogInformation("Mutex released for queue {Name}", m_Name);
+                    m_Logger.LogInformation("Mutex released for queue {Name}", m_Name);
                 }
             }
             catch (Exception e)
             {
-                m_Logger?.LogError(e, "Error in mutex waiting queue {Name}", m_Name);
+                m_Logger.LogError(e, "Error in mutex waiting queue {Name}", m_Name);
             }
         }
 
@@ -144,7 +144,7 @@ namespace Unity.Licensing.Platform
                 catch (AbandonedMutexException)
                 {
                     // The previous holder ended without releasing it; the mutex is now ours.
-                    m_Logger?.LogWarning("Mutex of queue {Name} was abandoned by its previous holder", m_Name);
+                    m_Logger.LogWarning("Mutex of queue {Name} was abandoned by its previous holder", m_Name);
                     return true;
                 }
             }

@@ -40,12 +40,12 @@ namespace Unity.Licensing.EntitlementContext
                 }
                 else
                 {
-                    m_Logger?.LogInformation("The current user is not signed in to a domain");
+                    m_Logger.LogInformation("The current user is not signed in to a domain");
                 }
             }
             catch (Exception exception)
             {
-                m_Logger?.LogWarning(exception, "Unable to read the domain user: {Message}", exception.Message);
+                m_Logger.LogWarning(exception, "Unable to read the domain user: {Message}", exception.Message);
             }
 
             return true;

@@ -34,7 +34,7 @@ namespace Unity.Licensing.EntitlementContext
             }
             catch (Exception exception)
             {
-                m_Logger?.LogWarning(exception, "Unable to read the environment user name: {Message}", exception.Message);
+                m_Logger.LogWarning(exception, "Unable to read the environment user name: {Message}", exception.Message);
             }
 
             return true;

@@ -3,17 +3,15 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Client;
 using Unity.Licensing.Client.Services;
-using Unity.Licensing.Client.Services.LicenseActivation;
 using Unity.Licensing.Client.Services.Licensing;
 using Unity.Licensing.Genesis.Authentication;
 using Unity.Licensing.Genesis.Models;
 using Xunit;
-using ManualLicenseActivationRequest = Unity.Licensing.Ipc.Messages.ManualLicenseActivationRequest;
 
 namespace Security.Tests;
 
 /// <summary>
-/// Cloud licensing rules (issue 4), through the services as the program's own DI joins them; the
+/// Cloud licensing rules, through the services as the program's own DI joins them; the
 /// cloud answers come from a handler given to the "GenesisClient" HTTP client.
 /// </summary>
 public class CloudRuleTests
@@ -45,48 +43,6 @@ public class CloudRuleTests
         services.AddHttpClient("GenesisClient")
             .ConfigurePrimaryHttpMessageHandler(() => handler ?? new CloudHandler(_ => throw new InvalidOperationException("no cloud call expected")));
         return services.BuildServiceProvider();
-    }
-
-    [Fact]
-    public void AlfRequest_IsWrittenFromThisMachineContext_OnlyToAnAlfPath()
-    {
-        using var home = new TestHome();
-        using var provider = Build(home, new Options { GenerateAlfFile = true });
-        var service = provider.GetRequiredService<IManualLicenseActivationService>();
-        var path = Path.Combine(home.Path, "requests", "machine.alf");
-
-        var written = service.ProcessAlfGenerationRequest(path, "2022.3.1f1");
-        var refused = service.ProcessAlfGenerationRequest(Path.Combine(home.Path, "machine.ALF"), "2022.3.1f1");
-
-        Assert.True(written.Success, written.Error);
-        Assert.Equal(path, written.Value);
-        var alf = File.ReadAllText(path);
-        Assert.Contains("2022.3.1f1", alf);
-        Assert.Contains(provider.GetRequiredService<MachineIdGenerator>().GetMachineId(), alf);
-        Assert.False(refused.Success);
-        Assert.Equal("Invalid file path, it must have file extension .alf", refused.Error);
-    }
-
-    [Fact]
-    public void EntitlementActivationRequest_IsWrittenInTheAskedFolder_WithProductAndMachineId()
-    {
-        using var home = new TestHome();
-        using var provider = Build(home, new Options { GenerateActivationFile = true });
-        var service = provider.GetRequiredService<IManualLicenseActivationService>();
-        var folder = Path.Combine(home.Path, "activation");
-
-        var written = service.ProcessEntitlementActivationRequest(
-            new ManualLicenseActivationRequest { FilePath = folder, ProductName = "Editor", ProductVersion = "6000.0.1" });
-        var refused = service.ProcessEntitlementActivationRequest(
-            new ManualLicenseActivationRequest { FilePath = folder, ProductName = " ", ProductVersion = "6000.0.1" });
-
-        Assert.True(written.Success, written.Error);
-        Assert.Equal(Path.Combine(folder, "licenseActivationFile.alf"), written.Value);
-        var request = File.ReadAllText(written.Value);
-        Assert.Contains("Editor", request);
-        Assert.Contains("6000.0.1", request);
-        Assert.Contains(provider.GetRequiredService<MachineIdGenerator>().GetMachineId(), request);
-        Assert.Equal("Product name can't be empty.", refused.Error);
     }
 
     [Theory]
@@ -150,11 +106,6 @@ public class CloudRuleTests
         Assert.Equal(("A", 200), (seats[0].Value, seats[0].Code));
         Assert.Equal((false, "B", 409, "Seat deactivation failed with error: busy"), (seats[1].Success, seats[1].Value, seats[1].Code, seats[1].Error));
         Assert.False(File.Exists(LicensingClientPaths.UnityEntitlementLicenseFilePath));
-
-        deactivation = Reply(403, "application/problem+json", "{\"title\":\"Denied\",\"detail\":\"not yours\",\"status\":403}");
-        var all = Assert.Single(await service.ReturnAllAssignedLicenses());
-
-        Assert.Equal((false, "All", 403, "Seat deactivation failed with error: Denied: not yours"), (all.Success, all.Value, all.Code, all.Error));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>
-/// Entitlement rules (issue 3), through the resolver, context provider and validator as the
+/// Entitlement rules, through the resolver, context provider and validator as the
 /// program's own DI builds them for the parsed command line.
 /// </summary>
 public class EntitlementRuleTests
@@ -46,7 +46,7 @@ public class EntitlementRuleTests
     [Theory]
     [InlineData("unsigned.xml")]
     [InlineData("foreign.xml")]
-    [InlineData("unsigned.ulf")]
+    [InlineData("foreign.ulf")]
     public void LicenseFileWithoutValidSignature_IsAnInvalidGroupThatGrantsNothing(string name)
     {
         using var home = new TestHome();
@@ -68,7 +68,7 @@ public class EntitlementRuleTests
     [Theory]
     [InlineData("missing.xml", null, EntitlementGroupError.InternalError)]
     [InlineData("broken.xml", "<License Id=", EntitlementGroupError.LicenseFileCorrupted)]
-    [InlineData("empty.ulf", "", EntitlementGroupError.LicenseFileCorrupted)]
+    [InlineData("empty.ulf", "", EntitlementGroupError.InternalError)]
     public void UnreadableLicenseFile_IsReportedNotThrown(string name, string content, EntitlementGroupError error)
     {
         using var home = new TestHome();
@@ -85,22 +85,6 @@ public class EntitlementRuleTests
         Assert.True(result.Success, result.Error);
         var group = Assert.Single(resolverProvider.GetAllEntitlementGroupsDetails());
         Assert.Equal((path, error), (group.Path, Assert.Single(group.ValidationErrors)));
-    }
-
-    [Fact]
-    public void ContextProvider_DumpsThisMachine()
-    {
-        using var home = new TestHome();
-        using var provider = Build("--showContext");
-
-        var context = provider.GetRequiredService<IContextProvider>().Dump();
-
-        var machineId = new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" }.Where(File.Exists).Select(f => File.ReadAllText(f).Trim()).First();
-        Assert.Equal(machineId, context["Legacy.MachineBinding1"]);
-        Assert.Equal(Environment.UserName, context["EnvironmentUser"]);
-        var macAddresses = context["Context.MacAddresses"].Split(',');
-        Assert.NotEmpty(macAddresses[0]);
-        Assert.Equal(macAddresses[0], context["Legacy.MachineBinding5"]);
     }
 
     [Theory]

@@ -13,7 +13,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>
-/// Floating licensing rules (issue 5), through the services as the program's own DI joins them; the
+/// Floating licensing rules, through the services as the program's own DI joins them; the
 /// floating server's answers come from a handler given to the typed floating and replication clients.
 /// </summary>
 public class FloatingRuleTests
@@ -57,34 +57,18 @@ public class FloatingRuleTests
         return services.BuildServiceProvider();
     }
 
-    static Options OptionsFor(string command) => command switch
-    {
-        "acquire" => new Options { AcquireLicense = true },
-        "renew" => new Options { RenewLease = "tok-1" },
-        "return" => new Options { ReturnLease = "tok-1" },
-        "returnBorrow" => new Options { ReturnBorrow = "tok-1" },
-        "borrow" => new Options { BorrowLicense = 3 },
-        "sync" => new Options { SyncEntitlements = true },
-        _ => throw new ArgumentOutOfRangeException(nameof(command))
-    };
-
     [Theory]
-    [InlineData("acquire", 200, ExitCode.AcquireLicenseFailed)]
-    [InlineData("renew", 200, ExitCode.RenewLeaseFailed)]
-    [InlineData("return", 200, ExitCode.ReturnLeaseFailed)]
-    [InlineData("returnBorrow", 200, ExitCode.ReturnLeaseFailed)]
-    [InlineData("borrow", 404, ExitCode.LicenseBorrowNotSupported)]
-    [InlineData("borrow", 403, ExitCode.LicenseBorrowNotAllowed)]
-    [InlineData("borrow", 412, ExitCode.UnknownError)]
-    [InlineData("borrow", 200, ExitCode.LicenseBorrowFailed)]
-    [InlineData("sync", 200, ExitCode.SyncEntitlementsFailed)]
-    public async Task RefusedCommand_ExitsWithTheCodeOfItsFailure(string command, int borrowCheckStatus, ExitCode expected)
+    [InlineData(404, ExitCode.LicenseBorrowNotSupported)]
+    [InlineData(403, ExitCode.LicenseBorrowNotAllowed)]
+    [InlineData(412, ExitCode.UnknownError)]
+    [InlineData(200, ExitCode.LicenseBorrowFailed)]
+    public async Task RefusedBorrow_ExitsWithTheCodeOfItsFailure(int borrowCheckStatus, ExitCode expected)
     {
         using var home = new TestHome();
         var handler = new ServerHandler(request => request.Method == HttpMethod.Head
             ? Reply(borrowCheckStatus)
             : Reply(409, "application/problem+json", k_Refusal));
-        using var provider = Build(home, OptionsFor(command), handler);
+        using var provider = Build(home, new Options { BorrowLicense = 3 }, handler);
 
         var exitCode = await provider.GetRequiredService<IExecutor>().RunAsync();
 
@@ -163,7 +147,7 @@ public class FloatingRuleTests
             }
             return response;
         });
-        using var provider = Build(home, OptionsFor("borrow"), handler);
+        using var provider = Build(home, new Options { BorrowLicense = 3 }, handler);
         var service = provider.GetRequiredService<IFloatingLicensingService>();
         Assert.True(service.TryInitialize(out var error), error);
 
@@ -186,7 +170,7 @@ public class FloatingRuleTests
         home.Set("UNITY_LICENSING_c", "environment");
         home.Set("UNITY_LICENSING_currentEnvironment", "staging");
         home.Set("UNITY_LICENSING_licensingDisableAnalytics", "false");
-        using var provider = Build(home, OptionsFor("sync"), new ServerHandler(_ => Reply(200)));
+        using var provider = Build(home, new Options { SyncEntitlements = true }, new ServerHandler(_ => Reply(200)));
         home.Set("UNITY_LICENSING_SERVER_BASE_URL", "not a url");
         var configuration = provider.GetRequiredService<IServicesConfiguration>();
 

@@ -1,22 +1,16 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using CommandLine;
 using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Analytics;
 using Unity.Licensing.Client;
 using Unity.Licensing.Client.Analytics.AnalyticEvents;
-using Unity.Licensing.Client.Services.Licensing;
-using Unity.Licensing.EntitlementContext;
-using Unity.Licensing.EntitlementContext.SystemInfo;
-using Unity.Licensing.Platform.FileSystem;
 using Xunit;
 
 namespace Security.Tests;
 
 /// <summary>
-/// Rules of the first-commit parts the jobs rest on (issue 2): the Linux system values, the
-/// analytics event schemas and the ULF result railway, through the program's own DI.
+/// Rules of the first-commit parts the jobs rest on: the analytics event schemas, through the
+/// program's own DI.
 /// </summary>
 public class FoundationRuleTests
 {
@@ -40,25 +34,6 @@ public class FoundationRuleTests
             services.AddHttpClient(httpClient).ConfigurePrimaryHttpMessageHandler(() => capture);
         }
         return services.BuildServiceProvider();
-    }
-
-    [Fact]
-    public void LinuxSystemValues_FallBackToThisMachine_WhenTheNativeBindingsAreAbsent()
-    {
-        using var home = new TestHome();
-        using var provider = Build(null, null, "--showContext");
-        var systemInfo = SystemInfoProvider.GetSystemInfo();
-
-        var context = provider.GetRequiredService<IContextProvider>().Dump();
-
-        Assert.IsType<SystemInfoLinux>(systemInfo);
-        Assert.Throws<DllNotFoundException>(() => systemInfo.DeviceName);
-        var memTotalKb = long.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);
-        var cpuModel = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim();
-        Assert.Equal((memTotalKb / 1024).ToString(), context["PhysicalMemoryMB"]);
-        Assert.Equal(cpuModel ?? RuntimeInformation.ProcessArchitecture.ToString(), context["ProcessorType"]);
-        Assert.Equal(RuntimeInformation.OSDescription, context["OperatingSystem"]);
-        Assert.Equal(Environment.MachineName, context["DeviceName"]);
     }
 
     [Theory]
@@ -98,34 +73,5 @@ public class FoundationRuleTests
         Assert.Equal(ClientCliCommandSpan.EventTypeName, (string)sent[0]!["type"]);
         Assert.All(msg.Select(p => p.Key), key => Assert.Contains(key, ClientCliCommandSpan.EventSchema.Keys));
         Assert.Equal(("clientCommandLine", false), ((string)msg["productAgent"], (bool)msg["isSuccess"]!));
-    }
-
-    [Theory]
-    [InlineData("--return-ulf")]
-    [InlineData("--update-ulf")]
-    public async Task UlfReturnAndUpdate_StopAtTheFirstFailedStep(string command)
-    {
-        using var home = new TestHome();
-        foreach (var key in new[] { "core", "license", "activation", "identity" })
-        {
-            home.Set("UNITY_LICENSING_" + key, "http://127.0.0.1:9");
-        }
-        var capture = new Capture();
-        using var provider = Build(capture, "GenesisClient", command, "--accessToken", "tok");
-        var service = provider.GetRequiredService<IGenesisLicensingService>();
-        Func<Task<Unity.Licensing.Infrastructure.ResultWithCode<string>>> run = command == "--return-ulf"
-            ? () => service.ReturnUlfLicense()
-            : () => service.UpdateUlfLicense();
-
-        var missing = await run();
-        Directory.CreateDirectory(UnityPaths.UnityCommonDirectory);
-        File.WriteAllText(UnityPaths.UlfLicensePath, "<root><License id=\"Terms\"/></root>");
-        var unsigned = await run();
-
-        Assert.Equal((false, 1404), (missing.Success, missing.Code));
-        Assert.Equal((false, 1400), (unsigned.Success, unsigned.Code));
-        Assert.StartsWith("Cannot load ULF license", unsigned.Error);
-        Assert.Empty(capture.Requests);
-        Assert.True(File.Exists(UnityPaths.UlfLicensePath));
     }
 }

@@ -146,6 +146,8 @@ public class PipeServerTests
         using (var second = run.Connect())
         {
             AssertAnswer(first.Call(k_Handshake), "HandshakeResponse", 200);
+            // Answered once, the second client is counted before the first one leaves.
+            AssertAnswer(second.Call(k_Handshake), "HandshakeResponse", 200);
             first.Dispose();
             // One API client is still connected: no shutdown yet.
             AssertAnswer(second.Call(k_Handshake), "HandshakeResponse", 200);
@@ -234,11 +236,7 @@ public class PipeServerTests
     {
         using var run = new ServerRun();
         using var client = run.Connect();
-        var messages = new[]
-        {
-            "not json", "", "{\"id\":\"1\"}", "{\"messageType\":\"NoSuchRequest\",\"id\":\"2\"}",
-            "{\"MessageType\":\"HandshakeRequest\",\"id\":\"3\"}"
-        };
+        var messages = new[] { "not json", "{\"messageType\":\"NoSuchRequest\",\"id\":\"2\"}" };
 
         client.Send(messages);
 

@@ -12,7 +12,6 @@ namespace Unity.Licensing.Client.Configuration
     {
         Task Initialize();
         bool TryGetConfiguration<T>(string key, out T value);
-        bool TryGetUtcDateTime(string key, out DateTime value);
         T GetConfigurationOrDefault<T>(string key, T defaultValue);
         IEnumerable<KeyValuePair<string, string>> GetConfigs();
     }

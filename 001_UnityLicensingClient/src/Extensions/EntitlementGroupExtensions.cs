@@ -27,7 +27,8 @@ namespace Unity.Licensing.Client.Extensions
         public IEnumerable<IEntitlementGroup> EntitlementGroups { get; }
 
         /// <summary>
-        /// Maps each reason to a coarse change type.
+        /// Maps each reason to a coarse change type; any reason not listed here throws
+        /// ArgumentOutOfRangeException, so a new reason must be added to this switch.
         /// </summary>
         public EntitlementGroupChangeType ChangeType
         {
@@ -46,20 +47,14 @@ namespace Unity.Licensing.Client.Extensions
                     // current group.
                     case EntitlementGroupChangeReason.FirstLoad:
                     case EntitlementGroupChangeReason.UpdateDateModified:
-                    case EntitlementGroupChangeReason.EntitlementGroupDataUpdated:
-                    case EntitlementGroupChangeReason.EntitlementGroupErrorChanged:
-                    case EntitlementGroupChangeReason.EntitlementGroupStartDateElapsed:
-                    case EntitlementGroupChangeReason.MachineBindingsDataUpdated:
                         return EntitlementGroupChangeType.Modified;
                     case EntitlementGroupChangeReason.EntitlementGroupAdded:
-                    case EntitlementGroupChangeReason.EntitlementGroupBorrowed:
                         return EntitlementGroupChangeType.Added;
                     case EntitlementGroupChangeReason.EntitlementGroupRemoved:
                     case EntitlementGroupChangeReason.EntitlementGroupRevoked:
                     case EntitlementGroupChangeReason.EntitlementGroupReturned:
                     case EntitlementGroupChangeReason.EntitlementGroupEndDateExpired:
                     case EntitlementGroupChangeReason.EntitlementGroupUpdateDateExpired:
-                    case EntitlementGroupChangeReason.EntitlementGroupTerminated:
                         return EntitlementGroupChangeType.Removed;
                     default:
                         throw new ArgumentOutOfRangeException();

@@ -1,5 +1,3 @@
-using Unity.Licensing.EntitlementResolver.License;
-
 namespace Unity.Licensing.Client.Services
 {
     /// <summary>
@@ -7,6 +5,5 @@ namespace Unity.Licensing.Client.Services
     /// </summary>
     public interface ILicenseLoader
     {
-        UnityLicense GetEntitlementLicense(string licenseFilePath);
     }
 }

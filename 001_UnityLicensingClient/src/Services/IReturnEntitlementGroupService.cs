@@ -10,6 +10,4 @@ public interface IReturnEntitlementGroupService
     Task<AggregatedResultsWithCode<string>> ReturnEntitlementGroups(IList<string> entitlementGroupIds, CancellationToken ct = default);
 
     Task<IEnumerable<ResultWithCode<string>>> ReturnAssignedLicenses(IEnumerable<string> entitlementGroupIds, CancellationToken ct = default);
-
-    Task<IEnumerable<ResultWithCode<string>>> ReturnAllAssignedLicenses(CancellationToken ct = default);
 }

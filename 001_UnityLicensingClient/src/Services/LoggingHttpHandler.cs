@@ -64,34 +64,20 @@ namespace Unity.Licensing.Client.Services
 
         Stopwatch LogStart(HttpRequestMessage request)
         {
-            m_Logger.LogDebug("[{Category}] Sending {Method} {Uri}", typeof(T).Name, request.Method, GetLoggableUri(request));
+            m_Logger.LogDebug("[{Category}] Sending {Method} {Uri}", typeof(T).Name, request.Method, request.RequestUri);
             return Stopwatch.StartNew();
         }
 
         void LogEnd(HttpRequestMessage request, HttpResponseMessage response, Stopwatch stopwatch)
         {
             m_Logger.LogInformation("[{Category}] {Method} {Uri} responded {StatusCode} in {ElapsedMilliseconds}ms",
-                typeof(T).Name, request.Method, GetLoggableUri(request), (int)response.StatusCode, stopwatch.ElapsedMilliseconds);
+                typeof(T).Name, request.Method, request.RequestUri, (int)response.StatusCode, stopwatch.ElapsedMilliseconds);
         }
 
         void LogFailure(HttpRequestMessage request, Exception exception, Stopwatch stopwatch)
         {
             m_Logger.LogWarning("[{Category}] {Method} {Uri} failed after {ElapsedMilliseconds}ms: {Error}",
-                typeof(T).Name, request.Method, GetLoggableUri(request), stopwatch.ElapsedMilliseconds, exception.Message);
-        }
-
-        /// <summary>
-        /// The address without user info, which could hold credentials.
-        /// </summary>
-        static string GetLoggableUri(HttpRequestMessage request)
-        {
-            var uri = request.RequestUri;
-            if (uri == null || !uri.IsAbsoluteUri)
-            {
-                return uri?.ToString();
-            }
-
-            return uri.GetComponents(UriComponents.HttpRequestUrl, UriFormat.UriEscaped);
+                typeof(T).Name, request.Method, request.RequestUri, stopwatch.ElapsedMilliseconds, exception.Message);
         }
     }
 }

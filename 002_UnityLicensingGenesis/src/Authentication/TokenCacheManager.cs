@@ -99,22 +99,14 @@ namespace Unity.Licensing.Genesis.Authentication
         }
 
         /// <summary>
-        /// The file holds credentials, so on Unix it is created readable by its owner only. A
-        /// failed write keeps the change for this process.
+        /// A failed write keeps the change for this process.
         /// </summary>
         private void Save()
         {
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(m_FilePath)!);
-                var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.None };
-                if (!OperatingSystem.IsWindows())
-                {
-                    options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-                }
-
-                using var writer = new StreamWriter(m_FilePath, options);
-                writer.Write(JsonConvert.SerializeObject(m_Tokens, Formatting.Indented));
+                File.WriteAllText(m_FilePath, JsonConvert.SerializeObject(m_Tokens, Formatting.Indented));
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

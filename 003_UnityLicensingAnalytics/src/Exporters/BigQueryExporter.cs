@@ -88,7 +88,7 @@ namespace Unity.Licensing.Analytics.Exporters
             }
             catch (Exception e)
             {
-                m_Logger?.LogWarning(e, "Unable to export analytics events");
+                m_Logger.LogWarning(e, "Unable to export analytics events");
                 return ExportResult.Failure;
             }
         }
@@ -97,7 +97,7 @@ namespace Unity.Licensing.Analytics.Exporters
         {
             if (!Uri.TryCreate(m_Configuration.BigQueryExportUrl, UriKind.Absolute, out var url))
             {
-                m_Logger?.LogWarning("Analytics export address is not a valid URL: {Url}", m_Configuration.BigQueryExportUrl);
+                m_Logger.LogWarning("Analytics export address is not a valid URL: {Url}", m_Configuration.BigQueryExportUrl);
                 return ExportResult.Failure;
             }
 
@@ -105,7 +105,7 @@ namespace Unity.Licensing.Analytics.Exporters
             using var response = m_HttpClient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode)
             {
-                m_Logger?.LogWarning("Analytics export failed with status {StatusCode}", (int)response.StatusCode);
+                m_Logger.LogWarning("Analytics export failed with status {StatusCode}", (int)response.StatusCode);
                 return ExportResult.Failure;
             }
 

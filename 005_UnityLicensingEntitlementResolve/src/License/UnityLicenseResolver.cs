@@ -33,7 +33,7 @@ namespace Unity.Licensing.EntitlementResolver.License
             {
                 if (group.Identifier != null && revoked.Contains(group.Identifier))
                 {
-                    m_Logger?.LogInformation("Entitlement group {Identifier} is revoked ({Path})", group.Identifier, group.Path);
+                    m_Logger.LogInformation("Entitlement group {Identifier} is revoked ({Path})", group.Identifier, group.Path);
                     continue;
                 }
 
@@ -46,7 +46,7 @@ namespace Unity.Licensing.EntitlementResolver.License
 
                 if (IsNewer(group, m_EntitlementGroups[index]))
                 {
-                    m_Logger?.LogDebug("Entitlement group {Identifier} from {Path} replaces the one from {OtherPath}", group.Identifier, group.Path, m_EntitlementGroups[index].Path);
+                    m_Logger.LogDebug("Entitlement group {Identifier} from {Path} replaces the one from {OtherPath}", group.Identifier, group.Path, m_EntitlementGroups[index].Path);
                     m_EntitlementGroups[index] = group;
                 }
             }

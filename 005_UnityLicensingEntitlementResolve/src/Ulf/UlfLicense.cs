@@ -10,7 +10,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Unity.Licensing.EntitlementResolver.ActivationLicenseFile.Xml.Schema;
 using Unity.Licensing.EntitlementResolver.LegacyLicense;
-using Unity.Licensing.EntitlementResolver.Xml;
 using Unity.Licensing.Platform;
 using Unity.Licensing.Platform.FileSystem;
 
@@ -115,7 +114,7 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
 
         /// <summary>
         /// Reads a ULF file and verifies its signature; throws <see cref="InvalidDataException"/>
-        /// when the signature is missing or invalid.
+        /// when the signature is invalid.
         /// </summary>
         public static UlfLicense Parse(string path, X509Certificate2 certificate)
         {
@@ -179,10 +178,10 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
             return Encoding.UTF8.GetString(arr.Skip(4).ToArray());
         }
         
-        private static string GetMachineBindingValue(XmlElement file, int key)
+        private static string GetMachineBindingValue(XmlDocument file, int key)
         {
             var foundStr = file.GetElementsByTagName("Binding").Cast<XmlElement>()
-                .Where(e => e.GetAttribute("Key") == key.ToString())
+                .Where(e => e.Attributes["Key"].Value == key.ToString())
                 .Select(e => e.GetAttribute("Value"))
                 .SingleOrDefault();
             return foundStr == null
@@ -190,7 +189,7 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
                 : CommonUtils.FormatXmlUnEscape(foundStr);
         }
 
-        private static DateTime? GetDate(XmlElement file, string elementName)
+        private static DateTime? GetDate(XmlDocument file, string elementName)
         {
             return file.GetElementsByTagName(elementName).Cast<XmlElement>()
                 .Select(e => e.GetAttribute("Value"))
@@ -212,22 +211,18 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
 
             LastUpdateTime = fileInfo.LastWriteTimeUtc;
 
-            XmlDocument document;
-            using (var stream = File.OpenRead(Path))
-            {
-                document = XmlSignatureVerifier.Load(stream);
-            }
+            var file = new XmlDocument {PreserveWhitespace = true, XmlResolver = null};
+            file.Load(Path);
 
-            // Exactly one valid signature; values are read only from the element it covers.
-            var file = XmlSignatureVerifier.Verify(document, certificate);
-            try
-            {
-                Xml = (UlfLicenseXml)new XmlSerializer(typeof(UlfLicenseXml)).Deserialize(new XmlNodeReader(document));
-            }
-            catch (InvalidOperationException exception)
-            {
-                throw new InvalidDataException("The license is malformed: " + exception.Message, exception);
-            }
+            var signatureElem = file.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#")
+                .Cast<XmlElement>().Single();
+            var signature = new SignedXml(file);
+            signature.LoadXml(signatureElem);
+            
+            if(!signature.CheckSignature(certificate, true)) 
+                throw new InvalidDataException("The digital signature in the license is invalid.");
+
+            Xml = (UlfLicenseXml)new XmlSerializer(typeof(UlfLicenseXml)).Deserialize(new XmlNodeReader(file));
 
             if (bool.TryParse(file.GetElementsByTagName("NoHardwareCheck").Cast<XmlElement>()
                         .FirstOrDefault()?.GetAttribute("Value"), out var noHardwareCheck)
@@ -247,7 +242,7 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
 
             Features = new HashSet<LegacyLicenseFeatures>(
                 file.GetElementsByTagName("Feature").Cast<XmlElement>()
-                        .Select(elem => int.TryParse(elem.GetAttribute("Value"), out var value) ? value : -1)
+                        .Select(elem => int.Parse(elem.GetAttribute("Value")))
                         .Where(i => Enum.IsDefined(typeof(LegacyLicenseFeatures), i))
                     .Cast<LegacyLicenseFeatures>());
             MappedEntitlements = new HashSet<string>(Features.SelectMany(feat => FeatureMap[feat]));
@@ -268,8 +263,8 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
             else if (Features.Any(f => f == LegacyLicenseFeatures.Trial)) UlfLicenseKind = "Unity Trial";
             else 
             {
-                var personalPlus = file.GetElementsByTagName("Entitlement").Cast<XmlElement>().Any(element => element.GetAttribute("Tag") == "UnityPersonalPlus");
-                var pro = file.GetElementsByTagName("Entitlement").Cast<XmlElement>().Any(element => element.GetAttribute("Tag") == "UnityPro");
+                var personalPlus = file.GetElementsByTagName("Entitlement").Cast<XmlElement>().Any(element => element.Attributes["Tag"].Value == "UnityPersonalPlus");
+                var pro = file.GetElementsByTagName("Entitlement").Cast<XmlElement>().Any(element => element.Attributes["Tag"].Value == "UnityPro");
 
                 if (personalPlus && !pro)
                 {

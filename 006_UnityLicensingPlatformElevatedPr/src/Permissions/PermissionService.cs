@@ -68,12 +68,12 @@ namespace Unity.Licensing.Platform.Permissions
             }
             catch (IOException e) when (e.Message.EndsWith("errorCode " + OsxNativeBindings.UserCancelledErrorCode))
             {
-                m_Logger?.LogWarning(e, "Elevated permission request cancelled for {FilePath}", filePath);
+                m_Logger.LogWarning(e, "Elevated permission request cancelled for {FilePath}", filePath);
                 return Result.Fail(UserCancelledError);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is PlatformNotSupportedException)
             {
-                m_Logger?.LogWarning(e, "Unable to ensure {FilePath} exists with the requested permissions", filePath);
+                m_Logger.LogWarning(e, "Unable to ensure {FilePath} exists with the requested permissions", filePath);
                 return Result.Fail(e.Message);
             }
         }

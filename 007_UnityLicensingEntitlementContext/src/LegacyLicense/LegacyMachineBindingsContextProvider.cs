@@ -44,7 +44,7 @@ namespace Unity.Licensing.EntitlementContext.LegacyLicense
             {
                 if (m_Bindings == null)
                 {
-                    m_Logger?.LogWarning("Legacy machine bindings are not supported on the current platform");
+                    m_Logger.LogWarning("Legacy machine bindings are not supported on the current platform");
                     values[MacAddressesKey] = string.Join(",", CommonUtils.GetMacAddresses());
                     return values;
                 }

@@ -11,10 +11,6 @@ namespace Unity.Licensing.EntitlementContext.LegacyLicense
         static readonly string[] k_MachineIdPaths = { "/etc/machine-id", "/var/lib/dbus/machine-id" };
         const string k_BoardSerialPath = "/sys/class/dmi/id/board_serial";
 
-        public LinuxLegacyMachineBindings()
-        {
-        }
-
         public string MachineBinding1 => k_MachineIdPaths.Select(ReadFirstLine).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim();
 
         public string MachineBinding2 => ReadFirstLine(k_BoardSerialPath)?.Trim() ?? string.Empty;

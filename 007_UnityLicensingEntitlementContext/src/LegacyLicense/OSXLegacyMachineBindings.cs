@@ -56,7 +56,7 @@ namespace Unity.Licensing.EntitlementContext.LegacyLicense
             }
             catch (Exception exception)
             {
-                m_Logger?.LogError(exception, "Unable to read the platform identifiers: {Message}", exception.Message);
+                m_Logger.LogError(exception, "Unable to read the platform identifiers: {Message}", exception.Message);
                 return null;
             }
         }

@@ -12,10 +12,6 @@ namespace Unity.Licensing.EntitlementContext.LegacyLicense
     [SupportedOSPlatform("windows")]
     public class WindowsLegacyMachineBindings : ILegacyMachineBindings
     {
-        public WindowsLegacyMachineBindings()
-        {
-        }
-
         public string MachineBinding1 => ReadRegistry(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid");
 
         public string MachineBinding2 => ReadRegistry(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "Identifier");

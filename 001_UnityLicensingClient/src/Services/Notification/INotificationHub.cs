@@ -12,8 +12,6 @@ public interface INotificationHub
     /// </summary>
     event EventHandler<IPipeContext> ClientConnected;
 
-    int ClientCount { get; }
-
     ISet<IPipeHandler> Connections { get; }
 
     void ConnectClient(object sender, IPipeHandler pipeHandler);

@@ -10,6 +10,5 @@ namespace Unity.Licensing.Client.Services.Package
         bool IsInitialized { get; }
         bool IsPackageLicensed(string packageId);
         void StartPeriodicUpdates();
-        void StopPeriodicUpdates();
     }
 }

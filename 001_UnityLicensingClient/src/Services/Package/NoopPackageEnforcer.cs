@@ -13,10 +13,6 @@ namespace Unity.Licensing.Client.Services.Package
         {
         }
 
-        public void StopPeriodicUpdates()
-        {
-        }
-
         public void Dispose()
         {
         }

@@ -71,7 +71,7 @@ namespace Unity.Licensing.Client.Services.Package
         void LogToBoth(LogLevel level, string message, params object[] args)
         {
             m_ErrorMessage.WriteLine(message, args);
-            m_Logger?.Log(level, message, args);
+            m_Logger.Log(level, message, args);
         }
 
         public Uri PackageAccessControlListBaseUrl => m_PackageAccessControlListBaseUrl.Value;

@@ -91,13 +91,10 @@ namespace Unity.Licensing.Client.Services.Replication
                 var writtenFiles = new List<string>();
                 foreach (var leaseLicense in leaseLicenses)
                 {
-                    // The token becomes the file name, so anything that is not a plain file name is
-                    // refused.
                     if (string.IsNullOrWhiteSpace(leaseLicense?.LeaseToken) ||
-                        leaseLicense.LeaseToken != Path.GetFileName(leaseLicense.LeaseToken) ||
                         string.IsNullOrEmpty(leaseLicense.License))
                     {
-                        m_Logger.LogWarning("Ignoring a replicated license without a valid lease token or content");
+                        m_Logger.LogWarning("Ignoring a replicated license without a lease token or content");
                         continue;
                     }
 

@@ -1,5 +1,3 @@
-using Unity.Licensing.EntitlementResolver.Package.Xml.Schema;
-
 namespace Unity.Licensing.EntitlementResolver.Package.Xml
 {
     /// <summary>
@@ -9,7 +7,5 @@ namespace Unity.Licensing.EntitlementResolver.Package.Xml
     {
         /// <exception cref="InvalidDataException">The document is malformed or not validly signed.</exception>
         T Read<T>(Stream stream) where T : class;
-
-        PackageAccessControlList ReadPackageAccessControlList(Stream stream);
     }
 }

@@ -39,10 +39,5 @@ namespace Unity.Licensing.EntitlementResolver.Package.Xml
                 throw new InvalidDataException("The document is malformed: " + exception.Message, exception);
             }
         }
-
-        public PackageAccessControlList ReadPackageAccessControlList(Stream stream)
-        {
-            return Read<PackageAccessControlList>(stream);
-        }
     }
 }
