@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Client;
 using Unity.Licensing.Client.Services;
@@ -7,6 +5,7 @@ using Unity.Licensing.Client.Services.Licensing;
 using Unity.Licensing.Genesis.Authentication;
 using Unity.Licensing.Genesis.Models;
 using Xunit;
+using static Security.Tests.AnsweringHandler;
 
 namespace Security.Tests;
 
@@ -16,24 +15,7 @@ namespace Security.Tests;
 /// </summary>
 public class CloudRuleTests
 {
-    sealed class CloudHandler : HttpMessageHandler
-    {
-        readonly Func<HttpRequestMessage, HttpResponseMessage> m_Answer;
-        public List<string> Requests { get; } = new();
-
-        public CloudHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) => m_Answer = answer;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {request.Headers.Authorization}");
-            return Task.FromResult(m_Answer(request));
-        }
-    }
-
-    static HttpResponseMessage Reply(int status, string mediaType, string body)
-        => new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
-
-    static ServiceProvider Build(TestHome home, Options options, CloudHandler handler = null)
+    static ServiceProvider Build(TestHome home, Options options, AnsweringHandler handler = null)
     {
         foreach (var key in new[] { "core", "license", "activation", "identity" })
         {
@@ -41,7 +23,7 @@ public class CloudRuleTests
         }
         var services = new ServiceCollection().ConfigureServices(options, TextWriter.Null);
         services.AddHttpClient("GenesisClient")
-            .ConfigurePrimaryHttpMessageHandler(() => handler ?? new CloudHandler(_ => throw new InvalidOperationException("no cloud call expected")));
+            .ConfigurePrimaryHttpMessageHandler(() => handler ?? new AnsweringHandler(_ => throw new InvalidOperationException("no cloud call expected")));
         return services.BuildServiceProvider();
     }
 
@@ -54,7 +36,7 @@ public class CloudRuleTests
     public async Task CloudRefusal_MapsToCodeAndMessage(int status, string mediaType, string body, int code, string message)
     {
         using var home = new TestHome();
-        var handler = new CloudHandler(_ => Reply(status, mediaType, body));
+        var handler = new AnsweringHandler(_ => Reply(status, mediaType, body), recordAuthorization: true);
         using var provider = Build(home, new Options { ShowSeats = true, AccessToken = "tok" }, handler);
 
         var result = await provider.GetRequiredService<IGenesisLicensingService>().GetSeats(new GetSeatsRequest());
@@ -74,7 +56,7 @@ public class CloudRuleTests
     public async Task UlfTransactionRefusal_MapsItsMessageToAnActivationCode(string refusal, int code)
     {
         using var home = new TestHome();
-        var handler = new CloudHandler(request => request.Method == HttpMethod.Put
+        var handler = new AnsweringHandler(request => request.Method == HttpMethod.Put
             ? Reply(422, "application/json", "{\"full_messages\":[\"" + refusal + "\"]}")
             : Reply(200, "text/xml", "<LicenseResponse><Rx>rx-1</Rx></LicenseResponse>"));
         using var provider = Build(home, new Options { ActivateUlf = true, AccessToken = "tok" }, handler);
@@ -92,7 +74,7 @@ public class CloudRuleTests
         using var home = new TestHome();
         var deactivation = Reply(200, "application/json",
             "{\"results\":[{\"seatId\":\"A\",\"statusCode\":200},{\"seatId\":\"B\",\"statusCode\":409,\"message\":\"busy\"}]}");
-        var handler = new CloudHandler(request => request.Method == HttpMethod.Patch
+        var handler = new AnsweringHandler(request => request.Method == HttpMethod.Patch
             ? deactivation
             : Reply(404, "application/problem+json", "{\"title\":\"Not found\",\"detail\":\"none\",\"status\":404,\"errorCode\":404005}"));
         using var provider = Build(home, new Options { AccessToken = "tok" }, handler);
@@ -112,7 +94,7 @@ public class CloudRuleTests
     public async Task TokenRequiredCall_FailsWith401WithoutARequest_WhenThereIsNoToken()
     {
         using var home = new TestHome();
-        var handler = new CloudHandler(_ => Reply(401, "text/plain", "expired"));
+        var handler = new AnsweringHandler(_ => Reply(401, "text/plain", "expired"), recordAuthorization: true);
         using var provider = Build(home, new Options { ShowSeats = true }, handler);
         var service = provider.GetRequiredService<IGenesisLicensingService>();
 

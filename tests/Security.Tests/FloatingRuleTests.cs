@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Client;
 using Unity.Licensing.Client.Configuration;
@@ -9,6 +7,7 @@ using Unity.Licensing.Client.Services.Replication;
 using Unity.Licensing.Platform.FileSystem;
 using Unity.Licensing.Server.Shared.Contracts;
 using Xunit;
+using static Security.Tests.AnsweringHandler;
 
 namespace Security.Tests;
 
@@ -18,37 +17,9 @@ namespace Security.Tests;
 /// </summary>
 public class FloatingRuleTests
 {
-    sealed class ServerHandler : HttpMessageHandler
-    {
-        readonly Func<HttpRequestMessage, HttpResponseMessage> m_Answer;
-        public List<string> Requests { get; } = new();
-
-        public ServerHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) => m_Answer = answer;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            lock (Requests)
-            {
-                Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath}");
-            }
-            return Task.FromResult(m_Answer(request));
-        }
-
-        public int Count(string request)
-        {
-            lock (Requests)
-            {
-                return Requests.Count(x => x == request);
-            }
-        }
-    }
-
     const string k_Refusal = "{\"title\":\"Conflict\",\"detail\":\"no seats\",\"status\":409}";
 
-    static HttpResponseMessage Reply(int status, string mediaType = null, string body = null)
-        => new((HttpStatusCode)status) { Content = body == null ? null : new StringContent(body, Encoding.UTF8, mediaType) };
-
-    static ServiceProvider Build(TestHome home, Options options, ServerHandler handler, TextWriter output = null)
+    static ServiceProvider Build(TestHome home, Options options, AnsweringHandler handler, TextWriter output = null)
     {
         home.Set("UNITY_LICENSING_SERVER_BASE_URL", "http://127.0.0.1:9/");
         var services = new ServiceCollection().ConfigureServices(options, output ?? TextWriter.Null);
@@ -65,7 +36,7 @@ public class FloatingRuleTests
     public async Task RefusedBorrow_ExitsWithTheCodeOfItsFailure(int borrowCheckStatus, ExitCode expected)
     {
         using var home = new TestHome();
-        var handler = new ServerHandler(request => request.Method == HttpMethod.Head
+        var handler = new AnsweringHandler(request => request.Method == HttpMethod.Head
             ? Reply(borrowCheckStatus)
             : Reply(409, "application/problem+json", k_Refusal));
         using var provider = Build(home, new Options { BorrowLicense = 3 }, handler);
@@ -88,7 +59,7 @@ public class FloatingRuleTests
             var (token, expiry) = leases.Dequeue();
             return $"{{\"state\":\"Acquired\",\"leaseToken\":\"{token}\",\"expirationTime\":\"{expiry:O}\"}}";
         }
-        var handler = new ServerHandler(request => (request.Method.Method, request.RequestUri!.AbsolutePath) switch
+        var handler = new AnsweringHandler(request => (request.Method.Method, request.RequestUri!.AbsolutePath) switch
         {
             ("POST", "/v1/license/floating") => Reply(200, "application/json", NextLease()),
             ("PUT", _) => Reply(410),
@@ -118,7 +89,7 @@ public class FloatingRuleTests
     public async Task RefusedBorrow_ForwardsOnlyKnownCodes(int status, string mediaType, string body, int code, string message)
     {
         using var home = new TestHome();
-        var handler = new ServerHandler(_ => Reply(status, mediaType, body));
+        var handler = new AnsweringHandler(_ => Reply(status, mediaType, body));
         using var provider = Build(home, new Options { DisableFileWatcher = true }, handler);
         var orchestrator = provider.GetRequiredService<ILicensingOrchestrator>();
         Assert.True(orchestrator.TryInitialize(out var error), error);
@@ -138,7 +109,7 @@ public class FloatingRuleTests
     public async Task BorrowStatusHeader_GivesTheMaximumDays(int status, string header, bool success, int days)
     {
         using var home = new TestHome();
-        var handler = new ServerHandler(_ =>
+        var handler = new AnsweringHandler(_ =>
         {
             var response = Reply(status);
             if (header != null)
@@ -170,7 +141,7 @@ public class FloatingRuleTests
         home.Set("UNITY_LICENSING_c", "environment");
         home.Set("UNITY_LICENSING_currentEnvironment", "staging");
         home.Set("UNITY_LICENSING_licensingDisableAnalytics", "false");
-        using var provider = Build(home, new Options { SyncEntitlements = true }, new ServerHandler(_ => Reply(200)));
+        using var provider = Build(home, new Options { SyncEntitlements = true }, new AnsweringHandler(_ => Reply(200)));
         home.Set("UNITY_LICENSING_SERVER_BASE_URL", "not a url");
         var configuration = provider.GetRequiredService<IServicesConfiguration>();
 
