@@ -87,10 +87,10 @@ namespace Unity.Licensing.Client
 
             // If there is no one waiting for mutex (we didn't acquire it), then Set() is a no-op
             m_ResumeThread.Set();
-            m_ResumeThread.Dispose();
 
             // Wait for thread to exit if we managed to acquire mutex
             m_AcquireMutexThread.Join();
+            m_ResumeThread.Dispose();
         }
     }
 }

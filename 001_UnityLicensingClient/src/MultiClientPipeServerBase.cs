@@ -300,13 +300,13 @@ namespace Unity.Licensing.Client
             }
             finally
             {
-                // Also set here so Start does not block forever if the listener fails before it
-                // reaches the earlier Set.
-                m_WaitingForConnection.Set();
-                
                 Interlocked.Decrement(ref m_ConnectionCount);
                 m_ActiveConnections.TryRemove(localPipeNumber, out var connection);
                 connection?.Dispose();
+
+                // Also set here so Start does not block forever if the listener fails before it
+                // reaches the earlier Set. Set last, as a timed-out Dispose may have disposed it.
+                m_WaitingForConnection.Set();
             }
         }
 

@@ -144,8 +144,11 @@ class PipeServerExecutor : IExecutor
     private void OnClientConnected(object? sender, IPipeHandler pipeHandler)
     {
         // Any new connection cancels a pending shutdown.
-        Interlocked.Increment(ref m_ConnectionCount);
-        StopExitTimer();
+        lock (m_ExitTimer)
+        {
+            Interlocked.Increment(ref m_ConnectionCount);
+            StopExitTimer();
+        }
     }
 
     public MultiClientPipeServer? Server => m_Server;
@@ -153,14 +156,17 @@ class PipeServerExecutor : IExecutor
     private void OnClientDisconnected(object? sender, IPipeHandler pipeHandler)
     {
         // Only the transition to zero live connections arms the exit timer, so shutdown waits
-        // until the last client leaves.
-        if (Interlocked.Decrement(ref m_ConnectionCount) == 0)
+        // until the last client leaves; a connect runs either before or after this, not between.
+        lock (m_ExitTimer)
         {
-            var message = TryStartExitTimer()
-                ? "Starting licensing client's exit timer"
-                : "Auto shutdown is disabled";
+            if (Interlocked.Decrement(ref m_ConnectionCount) == 0)
+            {
+                var message = TryStartExitTimer()
+                    ? "Starting licensing client's exit timer"
+                    : "Auto shutdown is disabled";
 
-            m_Logger.LogInformation("{AutoShutdownMessage}", message);
+                m_Logger.LogInformation("{AutoShutdownMessage}", message);
+            }
         }
     }
 

@@ -41,9 +41,8 @@ internal class Program
 
         try
         {
-            // On success the executor's code is returned directly; exitCode stays UnknownError and
-            // only the thrown path returns it.
-            return await m_Executor.RunAsync();
+            // exitCode stays UnknownError only when the executor throws.
+            return exitCode = await m_Executor.RunAsync();
         }
         catch (Exception e)
         {
@@ -51,8 +50,6 @@ internal class Program
         }
         finally
         {
-            // Records exitCode, which is still UnknownError even when the executor returned
-            // normally.
             clientRunningSpan.SetExitCode((int)exitCode);
             clientRunningSpan?.Dispose();
             m_ProgramInitializer.Dispose();

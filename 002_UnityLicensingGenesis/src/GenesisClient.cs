@@ -257,11 +257,12 @@ public class GenesisClient : IGenesisClient
             return Result.Fail(result.Code, result.Error, default(TResponse));
         }
 
+        using var responseStream = result.Value;
         try
         {
             var serializer = new XmlSerializer(typeof(TResponse));
             // The HTTP success code, such as 200, is kept on the result.
-            return Result.Ok(serializer.Deserialize(result.Value) as TResponse, result.Code);
+            return Result.Ok(serializer.Deserialize(responseStream) as TResponse, result.Code);
         }
         catch (Exception e)
         {

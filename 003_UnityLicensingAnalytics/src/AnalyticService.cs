@@ -29,6 +29,7 @@ namespace Unity.Licensing.Analytics
         TracerProvider m_TracerProvider;
         static ActivityListener s_ActivityListener;
         readonly IList<BaseExporter<Activity>> m_Exporters;
+        readonly EventHandler m_ProcessExitHandler;
         bool m_Disposed;
 
         /// <summary>
@@ -73,11 +74,12 @@ namespace Unity.Licensing.Analytics
             Source = new ActivitySource(sourceName, s_AnalyticVersion.ToString());
             m_Exporters = exporters;
             CorrelationId = correlationId;
-            // Flushes on process exit so that queued batches are not lost.
-            AppDomain.CurrentDomain.ProcessExit += (_, __) =>
+            // Flushes on process exit so that queued batches are not lost; Dispose removes it.
+            m_ProcessExitHandler = (_, __) =>
             {
                 FlushAndShutDown();
             };
+            AppDomain.CurrentDomain.ProcessExit += m_ProcessExitHandler;
             m_TracerProvider = tracerProviderBuilder?.Build();
             // Set before the replay so that activities started during it are not captured again.
             s_IsInitialized = true;
@@ -174,6 +176,7 @@ namespace Unity.Licensing.Analytics
 
             try
             {
+                AppDomain.CurrentDomain.ProcessExit -= m_ProcessExitHandler;
                 FlushAndShutDown();
                 // Disposal of the provider is bounded to 500 ms so a stuck exporter cannot block
                 // disposal.

@@ -55,12 +55,11 @@ namespace Unity.Licensing.Analytics
         {
             var spanEndTimestamp = DateTime.UtcNow;
             AddData(SpanEndTimeKey, DateTime.UtcNow);
-            // Duration is set after Stop, so its tag lands on an activity that has already stopped
-            // and may not be exported.
+            // For example, a start at 10:00:00.000 and an end at 10:00:01.250 give 1250. Set
+            // before Stop, so exporters see the duration.
+            Duration = Convert.ToInt64((spanEndTimestamp - SpanStartTime).TotalMilliseconds);
             Activity?.Stop();
 
-            // For example, a start at 10:00:00.000 and an end at 10:00:01.250 give 1250.
-            Duration = Convert.ToInt64((spanEndTimestamp - SpanStartTime).TotalMilliseconds);
             Activity?.Dispose();
         }
 

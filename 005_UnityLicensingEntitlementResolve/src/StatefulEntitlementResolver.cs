@@ -1,3 +1,4 @@
+using System.Threading;
 using Unity.Licensing.EntitlementContext;
 
 namespace Unity.Licensing.EntitlementResolver
@@ -13,10 +14,10 @@ namespace Unity.Licensing.EntitlementResolver
         StatefulEntitlementResolver() { }
 
         /// <summary>
-        /// Lazy creation is unsynchronised, so concurrent first access can create more than one
-        /// instance.
+        /// Created on first access; concurrent first reads all get the one instance that is
+        /// published.
         /// </summary>
-        public static StatefulEntitlementResolver Instance => s_Instance ?? (s_Instance = new StatefulEntitlementResolver());
+        public static StatefulEntitlementResolver Instance => LazyInitializer.EnsureInitialized(ref s_Instance, () => new StatefulEntitlementResolver());
 
         public IContextProvider Context { get; set; }
         public IResolver Resolver { get; set; }

@@ -69,6 +69,31 @@ public class CloudRuleTests
     }
 
     [Fact]
+    public async Task UlfActivation_SendsTheWholeLicenceRequestInItsFirstAndLastStep()
+    {
+        using var home = new TestHome();
+        var bodies = new List<string>();
+        var handler = new AnsweringHandler(request =>
+        {
+            bodies.Add(request.Content!.ReadAsStringAsync().Result);
+            return bodies.Count switch
+            {
+                1 => Reply(200, "text/xml", "<LicenseResponse><Rx>rx-1</Rx></LicenseResponse>"),
+                2 => Reply(200, "application/json", "{\"transaction\":{\"rx\":\"rx-2\"}}"),
+                _ => Reply(403, "text/plain", "refused")
+            };
+        });
+        using var provider = Build(home, new Options { ActivateUlf = true, AccessToken = "tok" }, handler);
+
+        var result = await provider.GetRequiredService<IGenesisLicensingService>().ActivateUlfLicense("SN-1234");
+
+        Assert.Equal((false, 403), (result.Success, result.Code));
+        Assert.Equal(3, bodies.Count);
+        Assert.Contains("<License", bodies[0]);
+        Assert.Equal(bodies[0], bodies[2]);
+    }
+
+    [Fact]
     public async Task ReturnSeats_CountsSeatsByTheirOwnStatus_AndNoActivationLeftRemovesTheEntitlementFile()
     {
         using var home = new TestHome();
@@ -90,11 +115,13 @@ public class CloudRuleTests
         Assert.False(File.Exists(LicensingClientPaths.UnityEntitlementLicenseFilePath));
     }
 
-    [Fact]
-    public async Task TokenRequiredCall_FailsWith401WithoutARequest_WhenThereIsNoToken()
+    [Theory]
+    [InlineData("text/plain", "expired")]
+    [InlineData("application/problem+json", "{\"title\":\"Unauthorized\",\"detail\":\"expired\",\"status\":401}")]
+    public async Task TokenRequiredCall_FailsWith401WithoutARequest_WhenThereIsNoToken(string mediaType, string body)
     {
         using var home = new TestHome();
-        var handler = new AnsweringHandler(_ => Reply(401, "text/plain", "expired"), recordAuthorization: true);
+        var handler = new AnsweringHandler(_ => Reply(401, mediaType, body), recordAuthorization: true);
         using var provider = Build(home, new Options { ShowSeats = true }, handler);
         var service = provider.GetRequiredService<IGenesisLicensingService>();
 

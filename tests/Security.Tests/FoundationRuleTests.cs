@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using CommandLine;
 using Microsoft.Extensions.DependencyInjection;
@@ -73,5 +74,31 @@ public class FoundationRuleTests
         Assert.Equal(ClientCliCommandSpan.EventTypeName, (string)sent[0]!["type"]);
         Assert.All(msg.Select(p => p.Key), key => Assert.Contains(key, ClientCliCommandSpan.EventSchema.Keys));
         Assert.Equal(("clientCommandLine", false), ((string)msg["productAgent"], (bool)msg["isSuccess"]!));
+    }
+
+    [Fact]
+    public void ClientRunningSpan_RecordsTheExitCodeOfTheRun()
+    {
+        using var home = new TestHome();
+        home.Set("UNITY_LICENSING_servicesConfigBaseUrl", "http://127.0.0.1:9/config");
+        var recorded = new List<object>();
+        using var listener = new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "Licensing.Client",
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+            ActivityStopped = activity =>
+            {
+                if (activity.OperationName == ClientProcessSpan.EventTypeName)
+                {
+                    recorded.Add(activity.GetTagItem("exitCode"));
+                }
+            }
+        };
+        ActivitySource.AddActivityListener(listener);
+
+        var (exitCode, _) = TestHome.Run("--showContext");
+
+        Assert.Equal((int)ExitCode.Success, exitCode);
+        Assert.Equal(exitCode, Assert.Single(recorded));
     }
 }

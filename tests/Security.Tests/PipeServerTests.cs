@@ -269,6 +269,7 @@ public class PipeServerTests
     [Theory]
     // Answered locally.
     [InlineData("{\"messageType\":\"EntitlementsRequest\",\"entitlements\":[]}", "EntitlementsResponse", 200, "Found 0 entitlements")]
+    [InlineData("{\"messageType\":\"EntitlementsRequest\",\"entitlements\":[\"com.example.pkg\",\"com.example.pkg\"]}", "EntitlementsResponse", 200, "\"com.example.pkg\":\"Package")]
     [InlineData("{\"messageType\":\"EntitlementDetailsRequest\",\"entitlementIds\":[\"com.example.a\"]}", "EntitlementDetailsResponse", 404, "Found 0 entitlement groups")]
     [InlineData("{\"messageType\":\"EntitlementGroupsDetailsRequest\"}", "EntitlementGroupsDetailsResponse", 200, "found: 0 groups")]
     [InlineData("{\"messageType\":\"AlfGenerationRequest\",\"filePath\":\"{home}/request.alf\",\"unityVersion\":\"6000.0.1f1\"}", "AlfGenerationResponse", 201, "{home}/request.alf")]

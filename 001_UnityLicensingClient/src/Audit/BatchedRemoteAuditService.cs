@@ -121,17 +121,17 @@ public class BatchedRemoteAuditService : IAuditService, IDisposable
                 return 0;
             }
 
-            // A batch carries a single user/machine pair, so a change of identity flushes the old
-            // entries under the old pair before the pair is replaced.
-            if (!m_CurrentClientContext.Equals(userIdentificationData))
-            {
-                //clientContext changed, post the content of the current batch and replace user & machine Id
-                PostQueue();
-                m_CurrentClientContext = userIdentificationData;
-            }
-
             lock (m_Lock)
             {
+                // A batch carries a single user/machine pair, so a change of identity flushes the old
+                // entries under the old pair before the pair is replaced.
+                if (!m_CurrentClientContext.Equals(userIdentificationData))
+                {
+                    //clientContext changed, post the content of the current batch and replace user & machine Id
+                    PostQueue();
+                    m_CurrentClientContext = userIdentificationData;
+                }
+
                 m_Batch.Add(new EntitlementAudit
                 {
                     AuditTimestampUtc = DateTime.UtcNow,

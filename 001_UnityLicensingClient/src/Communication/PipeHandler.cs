@@ -73,14 +73,13 @@ namespace Unity.Licensing.Client.Communication
 
         public void SendMessage(byte[] responseBuffer, int offset = 0, int? count = null)
         {
-            // The offset argument is ignored here: writing always starts at index 0.
-            Write(responseBuffer, 0, count ?? responseBuffer.Length);
+            Write(responseBuffer, offset, count ?? responseBuffer.Length - offset);
         }
 
         public Task SendMessageAsync(byte[] messageBytes, int offset = 0, int? count = null,
             CancellationToken ct = default)
         {
-            return WriteAsync(messageBytes, offset, count ?? messageBytes.Length, ct);
+            return WriteAsync(messageBytes, offset, count ?? messageBytes.Length - offset, ct);
         }
 
         private void Write(byte[] buffer, int index, int length)

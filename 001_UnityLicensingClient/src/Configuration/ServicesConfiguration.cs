@@ -74,6 +74,7 @@ namespace Unity.Licensing.Client.Configuration
             try
             {
                 var configDirPath = Path.GetDirectoryName(m_CachedRemoteConfigFilePath);
+                configDir = new DirectoryInfo(configDirPath);
                 // Failing to create the directory is only logged, and startup goes on either way.
                 if (!m_FileSystem.DirectoryExists(Path.GetDirectoryName(m_CachedRemoteConfigFilePath)))
                 {
@@ -130,9 +131,18 @@ namespace Unity.Licensing.Client.Configuration
                 while (await timer.WaitForNextTickAsync (m_CancellationTokenSource.Token))
                 {
                     using var span = LicensingClientAnalytics.BackgroundProcessSpan(nameof(ServicesConfiguration), nameof(DownloadAndLoadRemoteConfigAsync));
-                    var result = await DownloadAndLoadRemoteConfigAsync();
-                    if (!result.Success)
-                        span.SetExecutionResult(false, result.Error);
+                    try
+                    {
+                        var result = await DownloadAndLoadRemoteConfigAsync();
+                        if (!result.Success)
+                            span.SetExecutionResult(false, result.Error);
+                    }
+                    catch (Exception e) when (e is not OperationCanceledException)
+                    {
+                        // A failed poll is logged and the next period tries again.
+                        m_Logger.LogError(e, "Error downloading remote config");
+                        span.SetExecutionResult(false, e.Message);
+                    }
                 }
             }
             catch (OperationCanceledException)

@@ -42,6 +42,7 @@ public sealed class AsyncTimer : IDisposable
 
     public void Start(TimeSpan? firstRunDelay = null)
     {
+        CancellationToken cancelToken;
         lock (m_TimerStateLock)
         {
             if (m_State == TimerState.Disposed)
@@ -50,33 +51,40 @@ public sealed class AsyncTimer : IDisposable
             if (m_State == TimerState.Started)
                 throw new InvalidOperationException("Timer is already started");
 
-            // The state changes under the lock, but the token source swap below happens outside
-            // it.
             m_State = TimerState.Started;
-        }
 
-        // Cancels any loop left from an earlier run so two loops never share the handler.
-        m_CancellationTokenSource?.Cancel();
-        m_CancellationTokenSource = new CancellationTokenSource();
-        var cancelToken = m_CancellationTokenSource.Token;
+            // Cancels any loop left from an earlier run so two loops never share the handler.
+            m_CancellationTokenSource?.Cancel();
+            m_CancellationTokenSource = new CancellationTokenSource();
+            cancelToken = m_CancellationTokenSource.Token;
+        }
 
         _ = Task.Run(async () =>
         {
-            if (firstRunDelay.HasValue)
-                await Task.Delay(firstRunDelay.Value, cancelToken);
-
-            while (!cancelToken.IsCancellationRequested)
+            try
             {
-                var delay = await m_Handler(cancelToken);
-                // The handler alone decides to stop by returning Never; the timer then reports
-                // Stopped without Stop being called.
-                if (delay == Never)
-                {
-                    m_State = TimerState.Stopped;
-                    return;
-                }
+                if (firstRunDelay.HasValue)
+                    await Task.Delay(firstRunDelay.Value, cancelToken);
 
-                await Task.Delay(delay, cancelToken);
+                while (!cancelToken.IsCancellationRequested)
+                {
+                    var delay = await m_Handler(cancelToken);
+                    // The handler alone decides to stop by returning Never; the timer then reports
+                    // Stopped without Stop being called.
+                    if (delay == Never)
+                    {
+                        m_State = TimerState.Stopped;
+                        return;
+                    }
+
+                    await Task.Delay(delay, cancelToken);
+                }
+            }
+            catch (Exception) when (!cancelToken.IsCancellationRequested)
+            {
+                // A throwing handler ends the loop, so the timer reports Stopped and can be started
+                // again.
+                m_State = TimerState.Stopped;
             }
         });
     }

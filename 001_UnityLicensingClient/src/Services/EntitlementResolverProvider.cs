@@ -45,6 +45,7 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
     private static readonly object k_WatchersLock = new ();
 
     private IList<IEntitlementGroup>? m_LastLoadedEntitlementGroups;
+    private readonly object m_LastLoadedEntitlementGroupsLock = new();
     private EntitlementResolverUpdateDispatcher m_EntitlementResolverUpdateDispatcher;
 
     public EntitlementResolverProvider(
@@ -296,12 +297,17 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
 
     private void NotifyResolverChanged(UpdateResolverSource updateResolverSource)
     {
-        var currentEntitlementGroups = GetAllEntitlementGroupsDetails().ToList();
-        // On the first load the previous snapshot is null, so Diff compares against nothing.
-        var changes = currentEntitlementGroups.Diff(m_LastLoadedEntitlementGroups, updateResolverSource).ToList();
-        // The snapshot is replaced even when nothing changed, so the next diff is against the
-        // current state.
-        m_LastLoadedEntitlementGroups = currentEntitlementGroups;
+        List<EntitlementGroupChangeDetails> changes;
+        // Overlapping updates diff and replace the snapshot one at a time.
+        lock (m_LastLoadedEntitlementGroupsLock)
+        {
+            var currentEntitlementGroups = GetAllEntitlementGroupsDetails().ToList();
+            // On the first load the previous snapshot is null, so Diff compares against nothing.
+            changes = currentEntitlementGroups.Diff(m_LastLoadedEntitlementGroups, updateResolverSource).ToList();
+            // The snapshot is replaced even when nothing changed, so the next diff is against the
+            // current state.
+            m_LastLoadedEntitlementGroups = currentEntitlementGroups;
+        }
         if (changes.Any())
         {
             NotifyResolverChanged(changes);

@@ -20,7 +20,7 @@ namespace Unity.Licensing.Client.Services
         /// <summary>
         /// Gets the instance.
         /// </summary>
-        public static StatefulEntitlementResolver Instance => s_Instance ?? (s_Instance = new StatefulEntitlementResolver());
+        public static StatefulEntitlementResolver Instance => LazyInitializer.EnsureInitialized(ref s_Instance, () => new StatefulEntitlementResolver());
 
         /// <summary>
         /// Gets or sets the context provider.

@@ -45,7 +45,9 @@ namespace Unity.Licensing.Client.Analytics.AnalyticEvents
                 .With("validationErrors")
                 .With("externalCorrelationId")
                 .With("operation")
-                .With("productAgent");
+                .With("productAgent")
+                .With("organizationId")
+                .With("itemComponentKey");
         public EntitlementGroupLoadedEvent(
             string licenseFileName,
             string entitlementGroupId,

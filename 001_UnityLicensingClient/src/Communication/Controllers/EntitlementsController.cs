@@ -93,7 +93,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
                     {
                         if (m_PackageEnforcer == null || !m_PackageEnforcer.IsInitialized)
                         {
-                            entitlements.Add(requestedId, "PackageEnforcerNotInitialized");
+                            entitlements.TryAdd(requestedId, "PackageEnforcerNotInitialized");
                             continue;
                         }
 
@@ -101,7 +101,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
                         // as not needing an entitlement and no group is searched.
                         if (!m_PipeContext.EnablePacl || !m_PackageEnforcer.IsPackageLicensed(requestedId))
                         {
-                            entitlements.Add(requestedId, "PackageEntitlementsNotRequired");
+                            entitlements.TryAdd(requestedId, "PackageEntitlementsNotRequired");
                             continue;
                         }
 

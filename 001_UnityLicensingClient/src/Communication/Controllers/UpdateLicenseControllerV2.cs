@@ -174,9 +174,9 @@ namespace Unity.Licensing.Client.Communication.Controllers
 
             foreach (var (updateTaskKey, updateTask) in updateTasks)
             {
-                // A faulted task has no Result to read, so it gets a 1500 sub-status carrying the
-                // exception message and skips the normal path.
-                if (updateTask.IsFaulted == true)
+                // A faulted or canceled task has no Result to read, so it gets a 1500 sub-status
+                // carrying the exception message and skips the normal path.
+                if (!updateTask.IsCompletedSuccessfully)
                 {
                     m_Logger.LogError(
                         "An exception occurred while performing update for {LicenseType} license. {Message}",

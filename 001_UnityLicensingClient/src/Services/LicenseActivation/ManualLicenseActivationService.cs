@@ -54,7 +54,8 @@ namespace Unity.Licensing.Client.Services.LicenseActivation
             // Loads the returned stream before the extension check, so a bad path is reported only
             // after the request was generated.
             XmlDocument doc = new XmlDocument();
-            doc.Load(apiResult.Value);
+            using var alfStream = apiResult.Value;
+            doc.Load(alfStream);
 
             // Comparison is case-sensitive, so ".ALF" is rejected.
             if ((Path.GetExtension(filePath)) != ".alf")

@@ -52,7 +52,7 @@ namespace Unity.Licensing.Client.Services.LicenseActivation
             catch (XmlException exception)
             {
                 var errorMsg = string.Format(k_ExceptionMessageTemplate, "parse XML for", exception.Message);
-                m_Logger.LogError(errorMsg, exception);
+                m_Logger.LogError(exception, errorMsg);
                 return Result.Fail<XmlDocument>(errorMsg);
             }
             catch (InvalidOperationException exception)

@@ -206,7 +206,7 @@ namespace Unity.Licensing.Client.Services.Licensing
                 var uri = new Uri($"/v1/license/borrow?toolset={toolset}", UriKind.Relative);
                 
                 using var request = new HttpRequestMessage(HttpMethod.Head, uri);
-                var response = await m_HttpClient.SendAsync(request, ct);
+                using var response = await m_HttpClient.SendAsync(request, ct);
                 // Parsed before the status check, but the parsed value is returned only on
                 // success; every failure path below substitutes zero days.
                 var maxBorrowDurationDays = ExtractMaxBorrowDurationFromHeaders(response.Headers);
@@ -379,7 +379,7 @@ namespace Unity.Licensing.Client.Services.Licensing
 
                 try
                 {
-                    var response = await m_HttpClient.SendAsync(request, ct);
+                    using var response = await m_HttpClient.SendAsync(request, ct);
                     if (!response.IsSuccessStatusCode)
                     {
                         return Result.Fail("Failed to release floating lease");
@@ -488,9 +488,9 @@ namespace Unity.Licensing.Client.Services.Licensing
             // contextProvider.TryGetValue can return true even if the machineId is empty
             if (contextProvider.TryGetValue("Legacy.MachineBinding5", out var machineId))
             {
-                // Only a null value triggers the switch. The new key is written into the shared
+                // A null or empty value triggers the switch. The new key is written into the shared
                 // configuration, so it remains in effect for this and every later request.
-                if (machineId == null)
+                if (string.IsNullOrEmpty(machineId))
                 {
                     // Lets try other machine identifier key, this one is unique enough to take it as example.
                     configuration.ClientContextConfiguration.MachineIdentifierKey = "Legacy.MachineBinding1";

@@ -166,7 +166,7 @@ namespace Unity.Licensing.Client.Services.Licensing
 
             // Check if we have a Legacy.MachineBinding5 definition and if it has a value. The scenario we're trying to handle is when inside a
             // docker container without the hash identifier enabled.
-            if (context.TryGetValue("Legacy.MachineBinding5", out string machineBinding) && machineBinding == null)
+            if (context.TryGetValue("Legacy.MachineBinding5", out string machineBinding) && string.IsNullOrEmpty(machineBinding))
                 m_Configuration.ClientContextConfiguration.MachineIdentifierKey = "Legacy.MachineBinding1";
 
             return new ClientContext(
