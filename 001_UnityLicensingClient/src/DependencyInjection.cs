@@ -57,7 +57,7 @@ namespace Unity.Licensing.Client
             // Default options, which means scopes and registrations are not validated when the
             // provider is built.
             var options = new ServiceProviderOptions();
-            return services.BuildServiceProvider(options); ;
+            return services.BuildServiceProvider(options);
         }
 
         internal static IServiceCollection ConfigureSharedServices(this IServiceCollection services, TextWriter consoleOut, Options options)
@@ -333,21 +333,21 @@ namespace Unity.Licensing.Client
             {
                 var options = p.GetService<Options>();
                 IGenesisClient genesisClient = null;
-                var client = p.GetService<IGenesisClientFactory>();
+                var genesisClientFactory = p.GetService<IGenesisClientFactory>();
                 // Credential precedence: an access token wins over username and password, and
                 // those win over the token cache. The login path is used only when both username
                 // and password are non-null.
                 if (options.AccessToken != null)
                 {
-                    genesisClient = client.CreateFromToken(options.AccessToken);
+                    genesisClient = genesisClientFactory.CreateFromToken(options.AccessToken);
                 }
                 else if (options.Username != null && options.Password != null)
                 {
-                    genesisClient = client.CreateFromLogin(options.Username, options.Password);
+                    genesisClient = genesisClientFactory.CreateFromLogin(options.Username, options.Password);
                 }
                 else
                 {
-                    genesisClient = client.CreateFromTokenCache();
+                    genesisClient = genesisClientFactory.CreateFromTokenCache();
                 }
                 return genesisClient;
             });
@@ -547,10 +547,9 @@ namespace Unity.Licensing.Client
             // Resolving Singleton IContextProvider
             services.AddSingleton<IContextProvider>(p =>
             {
-                IContextProvider provider = ContextProviderFactory.CreateInstance(p.GetRequiredService<ILoggerFactory>(),
+                return ContextProviderFactory.CreateInstance(p.GetRequiredService<ILoggerFactory>(),
                     p.GetService<ClientContextConfiguration>(),
                     p.GetService<IMacOsCoreWlanService>());
-                return provider;
             });
             return services;
         }
@@ -677,8 +676,6 @@ namespace Unity.Licensing.Client
         // Support AddLogging Overload used by setup configuration to avoid setup duplication
         public static IServiceCollection AddLogging(this IServiceCollection services, bool debugMode, bool disableFileWatcher)
         {
-            var loggingRulesFilePath = UnityPaths.LoggingRulesConfigurationFile;
-
             return services.AddLogging(log4Net =>
                 {
                     log4Net.WithRollingFile(Logging.LogFilePath, "%utcdate{yyyy-MM-dd HH:mm:ss.fff} - [%6property{pid}] - [%6thread] - %-5level - [%logger] %message%newline", 10, 5);

@@ -178,7 +178,7 @@ namespace Unity.Licensing.Client
         public required T Default { get; init; }
 
         /// <summary>
-        /// Ties return the second argument in MMin and the second in MMax; for comparable values
+        /// Ties return the first argument in MMin and the second in MMax; for comparable values
         /// the result is the same either way.
         /// </summary>
         private static T MMin(T v1, T v2) => v1.CompareTo(v2) > 0 ? v2 : v1;
@@ -187,7 +187,7 @@ namespace Unity.Licensing.Client
         /// Clamp(value, min, max) is min(max, max(value, min)), e.g. Clamp(70, 0.5, 60) is 60 and
         /// Clamp(0.1, 0.5, 60) is 0.5.
         /// </summary>
-        private static T Clamp(T v1, T v2, T v3) => MMin(v3, MMax(v1, v2));
+        private static T Clamp(T value, T min, T max) => MMin(max, MMax(value, min));
 
         /// <summary>
         /// Get the configuration (tagged <see cref="Key"/>) or the default value.
@@ -201,7 +201,7 @@ namespace Unity.Licensing.Client
             // the range check unchanged.
             var value = servicesConfiguration.GetConfigurationOrDefault(Key, Default);
             // Both bounds are inclusive, so exactly Min or Max is accepted without a warning.
-            if (value.CompareTo(Min) < 0 || (value).CompareTo(Max) > 0)
+            if (value.CompareTo(Min) < 0 || value.CompareTo(Max) > 0)
             {
                 var overriddenVal = UseDefault ? Default : Clamp(value, Min, Max);
                 var overriddenValueMessage = UseDefault ? "Using default value ({OverriddenVal} " + Units + ")" : "Value clamped at {OverriddenVal} " + Units;

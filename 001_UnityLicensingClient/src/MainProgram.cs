@@ -37,9 +37,9 @@ namespace Unity.Licensing.Client
                 if (result is Parsed<Options> parsed)
                 {
                     var options = parsed.Value;
-                    var errorWriter = Console.Out;
+                    var consoleOut = Console.Out;
                     var services = new ServiceCollection();
-                    DependencyInjection.ConfigureServices(services, options, errorWriter);
+                    DependencyInjection.ConfigureServices(services, options, consoleOut);
                     await using var serviceProvider = services.BuildServiceProvider();
                     var configuration = serviceProvider.GetService<IServicesConfiguration>();
                     // Configuration must be initialised before the proxy credentials are set and

@@ -78,9 +78,8 @@ namespace Unity.Licensing.Client
         protected MultiClientPipeServerBase(ILogger logger, string pipeName,
             IPipeHandlerFactory pipeHandlerFactory, int maxConnections = 20)
         {
-            var type = this.GetType();
             Log = logger;
-            m_IpcServerType = type.Name;
+            m_IpcServerType = GetType().Name;
 
             if (string.IsNullOrWhiteSpace(pipeName))
                 throw new ArgumentNullException(nameof(pipeName));

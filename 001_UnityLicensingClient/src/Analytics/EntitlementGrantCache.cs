@@ -16,15 +16,15 @@ public class EntitlementGrantCache
     public IList<GrantItem> GetNewGrantSinceLastAuditAndUpdateCache(IEnumerable<AuditItem> requestAudits)
     {
         List<GrantItem> newGrants = new List<GrantItem>();
-        foreach (var v in requestAudits)
+        foreach (var auditItem in requestAudits)
         {
             // Denials and group-backed grants are kept, while a grant with no group id is skipped.
-            if (!v.Result || !string.IsNullOrEmpty(v.EntitlementGroupIdentifier))
+            if (!auditItem.Result || !string.IsNullOrEmpty(auditItem.EntitlementGroupIdentifier))
             {
-                string? key = MakeKey(v);
+                string? key = MakeKey(auditItem);
                 if (!m_CachedGrants.Contains(key))
                 {
-                    newGrants.Add(new GrantItem(v));
+                    newGrants.Add(new GrantItem(auditItem));
                     m_CachedGrants.Add(key);
                 }
             }

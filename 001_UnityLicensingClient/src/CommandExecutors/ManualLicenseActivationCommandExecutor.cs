@@ -109,15 +109,15 @@ namespace Unity.Licensing.Client.CommandExecutors
         /// Builds the activation request straight from the options; any null fields are passed on
         /// unchanged for the service to reject.
         /// </summary>
-        private async Task<Result<ExitCode>> GenerateLicenseActivationFile(string? optionsGenerateAlf, string? optionsAlfProductName, string? optionsAlfProductVersion)
+        private async Task<Result<ExitCode>> GenerateLicenseActivationFile(string? activationFolderPath, string? productName, string? productVersion)
         {
             await m_Output.WriteLineAsync("Generating license activation file ...");
 
             var request = new ManualLicenseActivationRequest()
             {
-                FilePath = optionsGenerateAlf,
-                ProductName = optionsAlfProductName,
-                ProductVersion = optionsAlfProductVersion
+                FilePath = activationFolderPath,
+                ProductName = productName,
+                ProductVersion = productVersion
             };
 
             var response = m_LicenseActivationService.ProcessEntitlementActivationRequest(request);

@@ -73,9 +73,9 @@ namespace Unity.Licensing.Client.CommandExecutors
             return default;
         }
 
-        async Task PrintPackageList(PackageAccessControlList remotePackageAccessControlList)
+        async Task PrintPackageList(PackageAccessControlList packageAccessControlList)
         {
-            foreach (var package in remotePackageAccessControlList.LicensedPackages)
+            foreach (var package in packageAccessControlList.LicensedPackages)
             {
                 await m_Output.WriteLineAsync(package.Id).ConfigureAwait(false);
             }

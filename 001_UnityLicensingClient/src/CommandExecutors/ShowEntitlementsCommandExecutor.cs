@@ -121,9 +121,9 @@ class ShowEntitlementsCommandExecutor : IExecutor
             {
                 sb.AppendLine($"Status: {entitlementGroup.GetStatus().ToString()}");
 
-                foreach (EntitlementGroupError entitlementGroupStatus in entitlementGroup.ValidationErrors)
+                foreach (EntitlementGroupError validationError in entitlementGroup.ValidationErrors)
                 {
-                    sb.AppendLine($"\tvalidation error: {entitlementGroupStatus.GetDescription()}");
+                    sb.AppendLine($"\tvalidation error: {validationError.GetDescription()}");
                 }
             }
             if (!string.IsNullOrEmpty(entitlementGroup.Identifier))

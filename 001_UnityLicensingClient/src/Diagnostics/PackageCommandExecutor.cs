@@ -99,11 +99,11 @@ namespace Unity.Licensing.Client.Diagnostics
         /// <summary>
         /// Prints only the Id of each licensed package, in list order.
         /// </summary>
-        private async Task PrintPackageList(PackageAccessControlList remotePackageAccessControlList)
+        private async Task PrintPackageList(PackageAccessControlList packageAccessControlList)
         {
-            foreach (var packageAccessControlList in remotePackageAccessControlList.LicensedPackages)
+            foreach (var licensedPackage in packageAccessControlList.LicensedPackages)
             {
-                await m_Output.WriteLineAsync(packageAccessControlList.Id).ConfigureAwait(false);
+                await m_Output.WriteLineAsync(licensedPackage.Id).ConfigureAwait(false);
             }
         }
 

@@ -48,7 +48,7 @@ namespace Unity.Licensing.Client.Infrastructure
 
     /// <summary>
     /// Used only to be utilized in unit tests when testing Periodic functions
-    /// for e.g. <see cref="EntitlementRefreshService"/>
+    /// for e.g. <see cref="Services.PeriodicBorrowFeatureStatusService"/>
     /// </summary>
     [ExcludeFromCodeCoverage]
     public class TestPeriodicTimer : IPeriodicTimer, IDisposable

@@ -16,7 +16,6 @@ namespace Unity.Licensing.Platform.FileSystem
         const string k_UlfLicenseFileName = "Unity_lic.ulf";
         const string k_ConfigFolder = "config";
         const string k_ServicesConfigurationFileName = "services-config.json";
-        const string k_LoggingRulesConfigurationFileName = "Unity.Licensing.Client.logging.rules.json";
 
         /// <summary>
         /// Per-user folder (licenses/, config/, activation files).
@@ -98,8 +97,6 @@ namespace Unity.Licensing.Platform.FileSystem
         public static string UlfLicensePath => Path.Combine(UnityCommonDirectory, k_UlfLicenseFileName);
 
         public static string ServicesConfigurationFile => Path.Combine(UnityCommonDirectory, k_ConfigFolder, k_ServicesConfigurationFileName);
-
-        public static string LoggingRulesConfigurationFile => Path.Combine(UnityUserDirectory, k_ConfigFolder, k_LoggingRulesConfigurationFileName);
 
         /// <summary>
         /// Folders whose licenses/ subfolder holds license files: the user's, then the machine's.

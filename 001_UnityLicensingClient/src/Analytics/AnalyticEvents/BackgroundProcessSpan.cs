@@ -29,7 +29,7 @@ namespace Unity.Licensing.Client.Analytics.AnalyticEvents
             Operation = operation;
             ProductAgent = processName;
             IsSuccess = true;
-            ExitCode = 0;
+            ExitCode = (int)Unity.Licensing.Client.ExitCode.Success;
             Reason = string.Empty;
         }
 

@@ -24,11 +24,11 @@ namespace Unity.Licensing.Client.Analytics.AnalyticEvents
         
         public IpcConnectionSpan(
             int connectionCount,
-            string sesionId,
+            string sessionId,
             string ipcServerType) : base(EventTypeName)
         {
             AddData("connectionCount", connectionCount);
-            AddData("sessionId", sesionId);
+            AddData("sessionId", sessionId);
             AddData("ipcServerType", ipcServerType);
         }
 

@@ -24,18 +24,18 @@ public class PipeServerInitializer : BaseInitializer
     protected override void InitializeImpl()
     {
         Logger.LogDebug("Initializing ILicensingOrchestrator");
-        var ipcService = ServiceProvider.GetRequiredService<ILicensingOrchestrator>();
-        AddDisposable(ipcService);
+        var licensingOrchestrator = ServiceProvider.GetRequiredService<ILicensingOrchestrator>();
+        AddDisposable(licensingOrchestrator);
 
         //To avoid locks on services while instantiating the Orchestrator, Initialize needs to be done in another call.
-        if(!ipcService.TryInitialize(out var error))
+        if(!licensingOrchestrator.TryInitialize(out var error))
         {
             // An orchestrator initialization failure is only logged; the remaining services still
             // start.
             Logger.LogError(error);
         }
 
-        if (ipcService.IsFloatingLicensingEnabled) //No need to start if not enabled.
+        if (licensingOrchestrator.IsFloatingLicensingEnabled) //No need to start if not enabled.
         {
             Logger.LogDebug("Initializing IPeriodicBorrowFeatureStatusService");
             // GetService returns null for unregistered services; AddDisposable skips null and the
