@@ -373,8 +373,7 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
             }
         }
 
-        var ulfLicenseResolver = new UlfLicenseResolver(ulfLicense, m_ContextValidator);
-        return ulfLicenseResolver;
+        return new UlfLicenseResolver(ulfLicense, m_ContextValidator);
     }
 
     private UnityLicenseResolver? BuildResolver(
@@ -422,10 +421,10 @@ public sealed partial class EntitlementResolverProvider : IEntitlementResolverPr
     {
         foreach (var group in license.EntitlementGroups)
         {
-            foreach (var error1 in errors)
+            foreach (var errorName in errors)
             {
                 // A string that does not parse adds the enum's default value.
-                Enum.TryParse<EntitlementGroupError>(error1, out var error);
+                Enum.TryParse<EntitlementGroupError>(errorName, out var error);
                 group.ValidationErrors.Add(error);
             }
         }

@@ -130,8 +130,8 @@ namespace Unity.Licensing.Client.Services
             var entitlementList = string.Join(",", entitlementGroups.Select(x => x.Identifier));
             // The remaining time is taken from the first group only; all groups in this entry
             // share a notification time but may have different update dates.
-            var reaminingTime = entitlementGroups.First().UpdateDate!.Value - m_CurrentUtcDateTime();
-            m_Logger.LogInformation("Send offline validity notification at {SelectedDate} for {RemainingTime} remaining time ({EntitlementGroupIds})", selectedDate, reaminingTime, entitlementList);
+            var remainingTime = entitlementGroups.First().UpdateDate!.Value - m_CurrentUtcDateTime();
+            m_Logger.LogInformation("Send offline validity notification at {SelectedDate} for {RemainingTime} remaining time ({EntitlementGroupIds})", selectedDate, remainingTime, entitlementList);
             var notification = new LicenseOfflineValidityEndingNotification
             {
                 Details = entitlementGroups.Select(x => new LicenseOfflineValidityEndingNotificationDetails { EndDate = x.UpdateDate!.Value.ToIso(), ProductName = x.ProductName, EntitlementGroupId = x.Identifier }).ToArray(),
@@ -203,18 +203,18 @@ namespace Unity.Licensing.Client.Services
             if (configuredTimeToNotify is not null)
             {
                 var incrementalHours = DefaultNotificationHours;
-                return configuredTimeToNotify.Select(configuredTimeToNotify =>
+                return configuredTimeToNotify.Select(daysBeforeUpdate =>
                 {
                     // Whole-day entries get times starting at 8:00, one hour later for each
                     // whole-day entry in list order; fractional entries are subtracted exactly
                     // from the update date with no time rounding.
-                    if (configuredTimeToNotify % 1 == 0) // Is integer? Add precision and set correct time.
+                    if (daysBeforeUpdate % 1 == 0) // Is integer? Add precision and set correct time.
                     {
-                        var expirationDay = licenseExpiration.AddDays(-configuredTimeToNotify);
+                        var expirationDay = licenseExpiration.AddDays(-daysBeforeUpdate);
                         return new DateTime(expirationDay.Year, expirationDay.Month, expirationDay.Day, incrementalHours++, 0, 0).ToUniversalTime();
                     }
 
-                    var subtractInMilliseconds = TimeSpan.FromDays(configuredTimeToNotify).TotalMilliseconds;
+                    var subtractInMilliseconds = TimeSpan.FromDays(daysBeforeUpdate).TotalMilliseconds;
                     return licenseExpiration.AddMilliseconds(-subtractInMilliseconds);
                 }).ToList();
             }

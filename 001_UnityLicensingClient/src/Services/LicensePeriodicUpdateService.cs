@@ -62,8 +62,8 @@ namespace Unity.Licensing.Client.Services
 
             // Both downloads run at the same time, and the resolver is refreshed even if neither
             // of them succeeds.
-            var anyLicenseUpdated = await Task.WhenAll(updateLicenseTasks);
-            anyLicenseUpdated.AnySuccess("Could not update any license file");
+            var updateResults = await Task.WhenAll(updateLicenseTasks);
+            updateResults.AnySuccess("Could not update any license file");
 
             var updateResolverResult = m_ResolverProvider.UpdateResolver(null, null, UpdateResolverSource.UpdateLicenseOperation);
             if (!updateResolverResult.Success)

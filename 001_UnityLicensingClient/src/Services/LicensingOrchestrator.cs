@@ -353,7 +353,7 @@ internal class LicensingOrchestrator : ILicensingOrchestrator
             l.Lease.LeaseType == LeaseType.AutoRenew && l.IsActive);
         var acquiredLease = await FloatingLicensingService.AcquireBorrowLease(days, ct);
         // Codes outside the forwarded set, e.g. 500 or 404, are reported as 502.
-        int resultCode =  k_HttpStatusCodesToForward.Contains(acquiredLease.Code) ? acquiredLease.Code : 502; //502 Bad Gateway when the license service responds with an unusable error code.
+        int resultCode =  k_HttpStatusCodesToForward.Contains(acquiredLease.Code) ? acquiredLease.Code : (int)HttpStatusCode.BadGateway; //502 Bad Gateway when the license service responds with an unusable error code.
 
         if (!acquiredLease.Success)
         {
@@ -380,7 +380,7 @@ internal class LicensingOrchestrator : ILicensingOrchestrator
         // without needing to borrow a new lease.
         return needsUpdateResolver
             ? UpdateResolverWithCode(resultCode, acquiredLease.Value)
-            : Result.Fail<Server.Shared.Contracts.LicenseLease>(500, "Could not download borrowed license. Please try again later, or contact your administrator if the problem persists.", null);
+            : Result.Fail<Server.Shared.Contracts.LicenseLease>((int)HttpStatusCode.InternalServerError, "Could not download borrowed license. Please try again later, or contact your administrator if the problem persists.", null);
     }
 
     /// <summary>

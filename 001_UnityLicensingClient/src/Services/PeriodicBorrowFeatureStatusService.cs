@@ -57,9 +57,9 @@ internal class PeriodicBorrowFeatureStatusService
         _ = Task.Run(() =>
         {
             m_Logger.LogDebug("Sending borrow feature status to already connected clients, counts: {Count}", m_NotificationHub.Connections.Count);
-            foreach (var notification in m_NotificationHub.Connections)
+            foreach (var connection in m_NotificationHub.Connections)
             {
-                HandleClientConnectedEvent(this, notification.PipeContext);
+                HandleClientConnectedEvent(this, connection.PipeContext);
             }
         });
     }

@@ -46,8 +46,7 @@ namespace Unity.Licensing.Client.Services.Helpers
             }
 
             // Note: This handles legacyLicense being null as well. In that case the LegacyUnityLicenseResolver won't provide any entitlements.
-            var legacyResolver = new UlfLicenseResolver(legacyLicense, ServiceLocator.GetService<IContextValidator>());
-            return legacyResolver;
+            return new UlfLicenseResolver(legacyLicense, ServiceLocator.GetService<IContextValidator>());
         }   
 
         public static UnityLicenseResolver BuildResolver(IEnumerable<UnityLicense> licenses, IList<Func<UnityLicense, Result>> filters, List<IEntitlementGroup> filteredOut)

@@ -74,7 +74,7 @@ namespace Unity.Licensing.Client.Services.Licensing
         internal const string BorrowSupportRequestTimedOut = "Timed-out while trying to check for license borrow support";
         internal const string RenewRequestTimedOut = "License renew request timed-out";
         internal const string ReleaseRequestTimedOut = "License release request timed-out";
-        internal const string ReleaseBorrwRequestTimedOut = "Timed-out while attempting to return a Borrow lease";
+        internal const string ReleaseBorrowRequestTimedOut = "Timed-out while attempting to return a Borrow lease";
         internal const string ActivateSessionRequestTimedOut = "Timed-out while attempting to activate a licensing session";
         internal const string DestroySessionRequestTimedOut = "Timed-out while attempting to destroy a licensing session";
         internal const string GetEntitlementsRequestTimedOut = "Timed-out while trying to getting entitlements list from remote";
@@ -134,22 +134,22 @@ namespace Unity.Licensing.Client.Services.Licensing
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var leaseToken = await response.Content.ReadAsAsync<LicenseLease>(ct);
+                    var lease = await response.Content.ReadAsAsync<LicenseLease>(ct);
 
                     // A success status whose body deserializes to null is not treated as success;
                     // control falls through to the generic failure below.
-                    if (leaseToken != null)
+                    if (lease != null)
                     {
                         m_Logger.LogInformation(
                             "AcquireFloatingLease state: \"{State}\" with token: \"{LeaseToken}\" expires at: \"{ExpirationTime:O}\" (in local time: \"{ExpirationTimeLocal:O}\")",
-                            leaseToken?.State,
-                            leaseToken?.LeaseToken,
-                            leaseToken.ExpirationTime,
-                            leaseToken?.ExpirationTime.ToLocalTime());
+                            lease?.State,
+                            lease?.LeaseToken,
+                            lease.ExpirationTime,
+                            lease?.ExpirationTime.ToLocalTime());
 
                         // Only acquire and borrow check the server clock; renew does not.
                         LogIfServerTimeIsOutOfSync(response.Headers.Date);
-                        return Result.Ok(leaseToken);
+                        return Result.Ok(lease);
                     }
                 }
             }
@@ -274,17 +274,17 @@ namespace Unity.Licensing.Client.Services.Licensing
                 
                 if (response.IsSuccessStatusCode)
                 {
-                    var leaseToken = await response.Content.ReadAsAsync<LicenseLease>(ct);
+                    var lease = await response.Content.ReadAsAsync<LicenseLease>(ct);
 
                     m_Logger.LogInformation(
                         "AcquireBorrowLease state: \"{State}\" with token: \"{LeaseToken}\" expires at: \"{ExpirationTime:O}\" (in local time: \"{ExpirationTimeLocal:O}\")",
-                        leaseToken.State,
-                        leaseToken.LeaseToken,
-                        leaseToken.ExpirationTime,
-                        leaseToken.ExpirationTime.ToLocalTime());
+                        lease.State,
+                        lease.LeaseToken,
+                        lease.ExpirationTime,
+                        lease.ExpirationTime.ToLocalTime());
 
                     LogIfServerTimeIsOutOfSync(response.Headers.Date);
-                    return Result.Ok(leaseToken, (int)response.StatusCode);
+                    return Result.Ok(lease, (int)response.StatusCode);
                 }
 
                 // A rejected borrow is expected to carry a ProblemDetails body. For example, title
@@ -326,16 +326,16 @@ namespace Unity.Licensing.Client.Services.Licensing
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        var acquiredLeaseToken = await response.Content.ReadAsAsync<LicenseLease>(ct);
+                        var renewedLease = await response.Content.ReadAsAsync<LicenseLease>(ct);
 
                         m_Logger.LogInformation(
                             "RenewFloatingLease state: \"{State}\" with token: \"{LeaseToken}\" expires at: \"{ExpirationTime:O}\" (in local time: \"{ExpirationTimeLocal:O}\")",
-                            acquiredLeaseToken.State,
-                            acquiredLeaseToken.LeaseToken,
-                            acquiredLeaseToken.ExpirationTime,
-                            acquiredLeaseToken.ExpirationTime.ToLocalTime());
+                            renewedLease.State,
+                            renewedLease.LeaseToken,
+                            renewedLease.ExpirationTime,
+                            renewedLease.ExpirationTime.ToLocalTime());
 
-                        return Result.Ok(acquiredLeaseToken);
+                        return Result.Ok(renewedLease);
                     }
 
                     // 410 Gone is reported as success, not failure: the caller gets a NotActivated
@@ -444,7 +444,7 @@ namespace Unity.Licensing.Client.Services.Licensing
                 }
                 catch (OperationCanceledException)
                 {
-                    return Result.Fail<LicenseLease>((int)HttpStatusCode.RequestTimeout, ReleaseBorrwRequestTimedOut);
+                    return Result.Fail<LicenseLease>((int)HttpStatusCode.RequestTimeout, ReleaseBorrowRequestTimedOut);
                 }
                 catch (Exception ex)
                 {

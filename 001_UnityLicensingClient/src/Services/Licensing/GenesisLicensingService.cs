@@ -421,9 +421,7 @@ namespace Unity.Licensing.Client.Services.Licensing
                 return Result.Fail<UlfTransaction>(response.Code, response.Error, transaction);
             }
 
-            var rxId = response.Value?.Rx;
-
-            transaction.RxId = rxId;
+            transaction.RxId = response.Value?.Rx;
 
             // Swapped in only on success; on failure the transaction keeps the consumed original,
             // which is never sent again.
@@ -437,12 +435,12 @@ namespace Unity.Licensing.Client.Services.Licensing
             // A null serial selects a personal license and any other serial a Pro license. The
             // serial is trimmed in the transaction, so a whitespace-only serial becomes empty, not
             // null, and takes the Pro path.
-            bool profession = transaction.SerialNumber == null;
-            transaction.Debug($"Sending ULF activation transaction request for {(profession ? "Personal" : "Pro")} license");
+            bool isPersonal = transaction.SerialNumber == null;
+            transaction.Debug($"Sending ULF activation transaction request for {(isPersonal ? "Personal" : "Pro")} license");
         
-            var uplRequestBody = profession ? UlfLicenseTransactionRequest.ForPersonalLicense() : UlfLicenseTransactionRequest.ForProLicense(transaction.SerialNumber);
+            var transactionRequestBody = isPersonal ? UlfLicenseTransactionRequest.ForPersonalLicense() : UlfLicenseTransactionRequest.ForProLicense(transaction.SerialNumber);
 
-            var beginLicenseTxResult = await m_GenesisClient.BeginUlfLicenseTransaction(uplRequestBody, transaction.TxId, ct);
+            var beginLicenseTxResult = await m_GenesisClient.BeginUlfLicenseTransaction(transactionRequestBody, transaction.TxId, ct);
 
             if (!beginLicenseTxResult.Success)
             {

@@ -54,7 +54,7 @@ public class InactiveLicenseFileCleaner
         {
             m_Logger.LogInformation("Deleting {Reason} license file: {FileToDelete}", reason, fileToDelete);
 
-            if (DeletedFile(fileToDelete))
+            if (TryDeleteFile(fileToDelete))
             {
                 successfulDeletionsCount++;
             }
@@ -63,7 +63,7 @@ public class InactiveLicenseFileCleaner
         return successfulDeletionsCount;
     }
 
-    private bool DeletedFile(string filePath)
+    private bool TryDeleteFile(string filePath)
     {
         try
         {
