@@ -164,8 +164,7 @@ namespace Unity.Licensing.Client.Communication
                         // If the configured timeout is less than 0.2 seconds, the result is
                         // negative and the constructor throws, which the general catch below turns
                         // into InternalServerError.
-                        var timeoutSource = new CancellationTokenSource(m_LicensingClientConfiguration.EditorUpdateLicenseTimeout - TimeSpan.FromSeconds(k_timeoutGraceSec));
-                        using (timeoutSource)
+                        using (var timeoutSource = new CancellationTokenSource(m_LicensingClientConfiguration.EditorUpdateLicenseTimeout - TimeSpan.FromSeconds(k_timeoutGraceSec)))
                         {
                             return controller.HandleRequest(requestMessage, timeoutSource.Token);
                         }
@@ -179,8 +178,7 @@ namespace Unity.Licensing.Client.Communication
                     case "HandshakeRequest":
                     case "ManualLicenseActivationRequest":
                     {
-                        var timeoutSource = new CancellationTokenSource(m_LicensingClientConfiguration.EditorResolveEntitlementsTimeout - TimeSpan.FromSeconds(k_timeoutGraceSec));
-                        using (timeoutSource)
+                        using (var timeoutSource = new CancellationTokenSource(m_LicensingClientConfiguration.EditorResolveEntitlementsTimeout - TimeSpan.FromSeconds(k_timeoutGraceSec)))
                         {
                             return controller.HandleRequest(requestMessage, timeoutSource.Token);
                         }
@@ -216,7 +214,7 @@ namespace Unity.Licensing.Client.Communication
             m_Log.LogError(exception, "REQ-{RequestNumber} | Unable to process IPC message from {PipeContext.UserAgent} (Protocol {PipeContext.ProtocolVersion}): [{ResponseCode:D} {ResponseCodeText:G}] {ResponseStatus}",
                 RequestNumber, PipeContext.UserAgent, PipeContext.ProtocolVersion, responseCode, responseCode, responseStatus);
 
-            return new Response("ApiErrorResponse")
+            return new Response(ApiException.MessageType)
             {
                 ResponseCode = (int)responseCode,
                 ResponseStatus = responseStatus

@@ -18,7 +18,7 @@ namespace Unity.Licensing.Client.Communication
         private readonly Stream m_Stream;
         private bool m_IsReading;
 
-        public char MessageDelimiter => (char)12; // form feed, \f
+        public char MessageDelimiter => IpcConst.MessageDelimiter;
         public System.Text.Encoding ByteEncoding => IpcConst.ByteEncoding;
 
         public IpcMessageReader(Stream stream, bool disposeStream = false)
@@ -57,15 +57,15 @@ namespace Unity.Licensing.Client.Communication
                 }
 
                 var messageStartIndex = 0;
-                int messageLength;
-                for (messageLength = 0; messageLength < bufferLength; messageLength++)
+                int index;
+                for (index = 0; index < bufferLength; index++)
                 {
-                    if (buffer[messageLength] == MessageDelimiter)
+                    if (buffer[index] == MessageDelimiter)
                     {
                         // Two delimiters in a row, or a delimiter at the start of a read with
                         // nothing buffered, produce an empty array.
-                        if (messageStartIndex < messageLength)
-                            memoryStream.Write(buffer, messageStartIndex, messageLength - messageStartIndex);
+                        if (messageStartIndex < index)
+                            memoryStream.Write(buffer, messageStartIndex, index - messageStartIndex);
 
                         // The length is taken from Position, not Length. Bytes from a longer
                         // earlier message that remain after the rewind are therefore ignored.
@@ -75,7 +75,7 @@ namespace Unity.Licensing.Client.Communication
                         yield return bytes;
 
                         memoryStream.Seek(0, SeekOrigin.Begin);
-                        messageStartIndex = messageLength + 1;
+                        messageStartIndex = index + 1;
                     }
                 }
 

@@ -14,7 +14,7 @@ namespace Unity.Licensing.Client.Communication
     {
         private readonly Stream m_Stream;
 
-        public char MessageDelimiter => (char)12; // form feed, \f
+        public char MessageDelimiter => IpcConst.MessageDelimiter;
         public Encoding ByteEncoding => IpcConst.ByteEncoding;
 
         public IpcMessageWriter(Stream stream, bool disposeStream = false)

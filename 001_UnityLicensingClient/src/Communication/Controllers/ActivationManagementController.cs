@@ -69,7 +69,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
                     StatusCode = seatManagementResult.StatusCode
                 }).ToList() : new();
 
-                var genesisResponse = new Ipc.Messages.ActivationManagementResponse
+                var response = new Ipc.Messages.ActivationManagementResponse
                 {
                     Results = results,
                     ResponseStatus = result.Success
@@ -82,7 +82,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
                 // server state.
                 UpdateEntitlementLicenseFile(ct);
 
-                return genesisResponse;
+                return response;
             }
         }
 

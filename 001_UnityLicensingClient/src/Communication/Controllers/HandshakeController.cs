@@ -72,7 +72,7 @@ internal class HandshakeController : Controller<Unity.Licensing.Ipc.Messages.Han
             m_Orchestrator.UpdateFloatingLicense(m_PipeContext).GetAwaiter().GetResult();
         }
 
-        var response = new HandshakeResponse
+        return new HandshakeResponse
         {
             ResponseCode = 200,
             ResponseStatus = "Handshake successful",
@@ -83,7 +83,5 @@ internal class HandshakeController : Controller<Unity.Licensing.Ipc.Messages.Han
             MachineId = m_ContextProvider.GetMachineId(PlatformHelper.RuntimeInfo),
             CorrelationId = Activity.Current?.RootId
         };
-
-        return response;
     }
 }
