@@ -42,7 +42,7 @@ namespace Unity.Licensing.Genesis
         /// <summary>
         /// ClientId and ClientSecret have no fallback and are null when their keys are missing.
         /// </summary>
-        public string ClientId => m_Config.GetValue(k_ClientIdKey, null as string);
+        public string ClientId => m_Config.GetValue<string>(k_ClientIdKey, null);
         public string ClientSecret => m_Config.GetValue<string>(k_ClientSecretKey);
         public string CoreBaseUrl => m_Config.GetValue(k_CoreBaseUrlKey, k_DefaultCoreBaseUrl);
         public string LicenseBaseUrl => m_Config.GetValue(k_LicenseBaseUrlKey, k_DefaultLicenseBaseUrl);

@@ -28,8 +28,8 @@ public class GenesisClient : IGenesisClient
 {
     private const string k_ContentTypeApplicationProblemJson = "application/problem+json";
     private const string k_ContentTypeApplicationJson = "application/json";
-    private const string k_ContentTypeApplicationXml = "text/xml";
-    private const string k_ContentTypeApplicationHtml = "text/html";
+    private const string k_ContentTypeTextXml = "text/xml";
+    private const string k_ContentTypeTextHtml = "text/html";
     
     /// <summary>
     /// UserContext and LicenseForContext are the same path, and UserIrsOptOutStatusFormat takes the
@@ -119,7 +119,7 @@ public class GenesisClient : IGenesisClient
     {
         return new HttpRequestMessage(method, url)
         {
-            Headers = { Accept = { MediaTypeWithQualityHeaderValue.Parse(k_ContentTypeApplicationXml) } }
+            Headers = { Accept = { MediaTypeWithQualityHeaderValue.Parse(k_ContentTypeTextXml) } }
         };
     }
     
@@ -371,13 +371,13 @@ public class GenesisClient : IGenesisClient
                         }
                     }
                     
-                    if (response.Content.Headers.ContentType?.MediaType == k_ContentTypeApplicationHtml)
+                    if (response.Content.Headers.ContentType?.MediaType == k_ContentTypeTextHtml)
                     {
                         // An HTML body containing Error [20100] yields code 20100 with the whole
                         // body as the message; without such a marker it falls through.
                         if (!string.IsNullOrWhiteSpace(contents) && TryExtractErrorCode(contents, out int errorCode))
                         {
-                            return Result.Fail<T>(errorCode, string.Join(", ", new string[] { contents }));
+                            return Result.Fail<T>(errorCode, contents);
                         }
                     }
                     
@@ -407,7 +407,7 @@ public class GenesisClient : IGenesisClient
         {
             // Covers the caller's cancellation as well as Polly's overall timeout, so both are
             // reported as 408.
-            return Result.Fail<T>(408, "Request timed out: " + e.Message);
+            return Result.Fail<T>((int)HttpStatusCode.RequestTimeout, "Request timed out: " + e.Message);
         }
         catch (Exception e)
         {
