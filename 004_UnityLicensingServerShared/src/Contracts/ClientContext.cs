@@ -20,10 +20,9 @@ namespace Unity.Licensing.Server.Shared.Contracts
                 // An incoming writable IDictionary is kept by reference, so AddContext and
                 // RemoveContext write into the caller's dictionary; read-only maps, such as another
                 // context's EntitlementContext, are copied. Null becomes an empty dictionary.
-                IDictionary<string, string> dict = value is IDictionary<string, string> { IsReadOnly: false } writable
+                m_EntitlementContext = value is IDictionary<string, string> { IsReadOnly: false } writable
                     ? writable
                     : new Dictionary<string, string>(value ?? Enumerable.Empty<KeyValuePair<string, string>>());
-                m_EntitlementContext = dict;
                 // The read-only view wraps the same dictionary, so internal edits show through it.
                 m_ReadonlyEntitlementContext = new ReadOnlyDictionary<string, string>(m_EntitlementContext);
             }
