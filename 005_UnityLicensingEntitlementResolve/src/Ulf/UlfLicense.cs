@@ -254,8 +254,7 @@ namespace Unity.Licensing.EntitlementResolver.Ulf
                 .FirstOrDefault()?.GetAttribute("Value");
             if (!string.IsNullOrEmpty(developerInfoValue))
             {
-                var developerSerialNumber = GetSerialNumberFromDeveloperData(developerInfoValue);
-                SerialNumber = developerSerialNumber;
+                SerialNumber = GetSerialNumberFromDeveloperData(developerInfoValue);
             }
 
             if (Features.Any(f => f == LegacyLicenseFeatures.UnityFree)) UlfLicenseKind = "Unity Personal";

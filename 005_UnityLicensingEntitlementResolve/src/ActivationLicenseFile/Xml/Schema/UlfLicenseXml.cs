@@ -130,7 +130,7 @@ namespace Unity.Licensing.EntitlementResolver.ActivationLicenseFile.Xml.Schema
                 if (signature != null)
                 {
                     signature = newDoc.ImportNode(signature, true);
-                    var signatureValue = (XmlElement)signature[@"SignatureValue"];
+                    var signatureValue = signature[@"SignatureValue"];
                     // re-apply the newline chars in the internals of the signature block
                     var sourceSignatureValue = signatureValue.InnerText;
                     var updatedSignatureValue = new StringBuilder();
