@@ -31,8 +31,7 @@ namespace Unity.Licensing.Client
             }
 
             var mapperResult = LicenseFilesMapper.MapLicenseFilesToResult(licenseFiles, ServiceLocator.GetService<ILicensePublicKeyCertificateStore>(), false);
-            var resolver = ResolverBuilder.BuildResolverFromMappingResult(mapperResult, new List<Func<UnityLicense, Result>> { EntitlementResolverProvider.DefaultFilter }, out var _);
-            return resolver;
+            return ResolverBuilder.BuildResolverFromMappingResult(mapperResult, new List<Func<UnityLicense, Result>> { EntitlementResolverProvider.DefaultFilter }, out var _);
         }
     }
 }
